@@ -241,8 +241,10 @@ namespace Autodesk.Revit.UI
     {
         public ButtonData(string name, string text) : base(name) { Text = text; }
         public string Text { get; set; }
-        public System.Windows.Media.ImageSource Image { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
+        // Images are kept as plain objects so that a host without WPF can load the class.
+        internal object ImageValue, LargeImageValue;
+        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)ImageValue; set => ImageValue = value; }
+        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)LargeImageValue; set => LargeImageValue = value; }
     }
 
     public partial class PushButtonData : ButtonData
@@ -267,12 +269,13 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData d) : base(d.Name)
         {
             ItemText = d.Text; ToolTip = d.ToolTip; AssemblyName = d.AssemblyName; ClassName = d.ClassName;
-            Image = d.Image; LargeImage = d.LargeImage;
+            ImageValue = d.ImageValue; LargeImageValue = d.LargeImageValue;
         }
+        internal object ImageValue, LargeImageValue;
         public string AssemblyName { get; }
         public string ClassName { get; }
-        public System.Windows.Media.ImageSource Image { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
+        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)ImageValue; set => ImageValue = value; }
+        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)LargeImageValue; set => LargeImageValue = value; }
     }
 }
 

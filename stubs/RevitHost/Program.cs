@@ -26,32 +26,42 @@ namespace RevitHost
             var obj = Create(args[1], args[2]);
             if (obj is IExternalApplication app)
             {
-                var ui = new UIControlledApplication();
-                Console.WriteLine($"OnStartup: {app.OnStartup(ui)}");
-                foreach (var tab in ui.Tabs)
-                {
-                    Console.WriteLine($"Tab [{tab}]");
-                    foreach (var panel in ui.GetRibbonPanels(tab))
-                    {
-                        Console.WriteLine($"  Panel [{panel.Name}]");
-                        foreach (PushButton b in panel.Items.OfType<PushButton>())
-                            Console.WriteLine($"    Button \"{b.ItemText}\" -> {b.AssemblyName} : {b.ClassName}" + (b.LargeImage != null ? " (icon)" : ""));
-                    }
-                }
-                if (args.Length > 3)
-                {
-                    var button = ui.Panels.SelectMany(p => p.Panel.Items).OfType<PushButton>().FirstOrDefault(b => b.ItemText == args[3]);
-                    if (button == null) { Console.WriteLine($"No button \"{args[3]}\""); return 1; }
-                    Console.WriteLine($"Press \"{button.ItemText}\"");
-                    obj = Create(button.AssemblyName, button.ClassName);
-                }
-                else
-                {
-                    Console.WriteLine($"OnShutdown: {app.OnShutdown(ui)}");
-                    return 0;
-                }
+                // The ribbon has its own method: its icons are WPF types, which Mono cannot load,
+                // so a command run must not compile it.
+                int code = Ribbon(app, args, ref obj);
+                if (code >= 0) return code;
             }
             return RunCommand(model, (IExternalCommand)obj);
+        }
+
+        /// <summary>OnStartup, the ribbon printed, and one button pressed (its command in obj, -1 returned) or OnShutdown.</summary>
+        private static int Ribbon(IExternalApplication app, string[] args, ref object obj)
+        {
+            var ui = new UIControlledApplication();
+            Console.WriteLine($"OnStartup: {app.OnStartup(ui)}");
+            foreach (var tab in ui.Tabs)
+            {
+                Console.WriteLine($"Tab [{tab}]");
+                foreach (var panel in ui.GetRibbonPanels(tab))
+                {
+                    Console.WriteLine($"  Panel [{panel.Name}]");
+                    foreach (PushButton b in panel.Items.OfType<PushButton>())
+                        Console.WriteLine($"    Button \"{b.ItemText}\" -> {b.AssemblyName} : {b.ClassName}" + (b.LargeImageValue != null ? " (icon)" : ""));
+                }
+            }
+            if (args.Length > 3)
+            {
+                var button = ui.Panels.SelectMany(p => p.Panel.Items).OfType<PushButton>().FirstOrDefault(b => b.ItemText == args[3]);
+                if (button == null) { Console.WriteLine($"No button \"{args[3]}\""); return 1; }
+                Console.WriteLine($"Press \"{button.ItemText}\"");
+                obj = Create(button.AssemblyName, button.ClassName);
+            }
+            else
+            {
+                Console.WriteLine($"OnShutdown: {app.OnShutdown(ui)}");
+                return 0;
+            }
+            return -1;
         }
 
         private static object Create(string dll, string className)
