@@ -10,7 +10,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using System.Text.RegularExpressions;
 
-namespace GridIntersectionPlugin
+namespace GridIntersectionPlugin.Windows
 {
     public partial class ResultWindow : Window
     {
