@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
+using Grid = System.Windows.Controls.Grid;
 
 namespace ID生三维
 {
