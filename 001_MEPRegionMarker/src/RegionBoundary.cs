@@ -74,7 +74,10 @@ namespace MEPRegionMarker
                 for (int j = 0; j < n; j++)
                 {
                     if (i == j) continue;
-                    if (PointInPolygon(centers[i].x, centers[i].y, loopEdges[j]))
+                    // Only a larger loop can enclose: the probe point of an outer loop around a
+                    // centred hole lies inside that hole.
+                    if (LoopArea(loopEdges[j]) > LoopArea(loopEdges[i]) &&
+                        PointInPolygon(centers[i].x, centers[i].y, loopEdges[j]))
                     {
                         // The smallest enclosing loop wins. If A contains B and B contains C, then
                         // C's parent is B, not A.

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using Grid = System.Windows.Controls.Grid;
 
 namespace MEPRegionMarker
 {
