@@ -469,15 +469,4 @@ namespace SystemFixer
             return list;
         }
     }
-
-    /// <summary>系统类型条目 - 存 UID 供跨事务定位</summary>
-    public class SfSysInfo
-    {
-        public ElementId Id { get; set; }
-        /// <summary>
-        /// UniqueId stays valid across transactions, unlike ElementId.
-        /// </summary>
-        public string Uid { get; set; }
-        public string Name { get; set; }
-    }
 }

@@ -19,13 +19,6 @@ namespace SystemFixer
     [Regeneration(RegenerationOption.Manual)]
     public class Command : IExternalCommand
     {
-        /// <summary>
-        /// One system-type UniqueId per line, newest first, at most 10 lines (see SaveRecent).
-        /// </summary>
-        private static string _recentPath = System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "RevitTest", "sysfixer_recent.txt");
-
         public Result Execute(ExternalCommandData cmdData, ref string message, ElementSet elements)
         {
             UIDocument uiDoc = cmdData.Application.ActiveUIDocument;
@@ -61,11 +54,11 @@ namespace SystemFixer
                     return Result.Cancelled;
                 }
 
-                var recent   = LoadRecent();
+                var recent   = SfRecentSystems.Load();
                 // Recently used types come first in the picker, so the first list item is the last
                 // type chosen.
-                var ordered  = OrderByRecent(allSystems, recent);
-                var picker   = new SystemPickerWindow(
+                var ordered  = SfRecentSystems.OrderByRecent(allSystems, recent);
+                var picker   = new SfSystemPickerWindow(
                     ordered, "框选 " + badElements.Count + " 个管段 — 选择目标系统类型");
                 // Owning the picker by the Revit main window keeps it above Revit while ShowDialog
                 // blocks.
@@ -79,7 +72,7 @@ namespace SystemFixer
                 var targetSys = picker.Selected;
 
                 // 3) 先记选中系统
-                SaveRecent(targetSys.Uid, recent);
+                SfRecentSystems.Save(targetSys.Uid, recent);
 
                 // 4) 逐个修复
                 var report = new System.Text.StringBuilder();
@@ -487,44 +480,6 @@ namespace SystemFixer
                 }
             }
             return result;
-        }
-
-        private List<SfSysInfo> OrderByRecent(List<SfSysInfo> all, List<string> recent)
-        {
-            var result = new List<SfSysInfo>();
-            // Recent ids with no matching type in this model are skipped.
-            foreach (string uid in recent)
-            {
-                var hit = all.FirstOrDefault(a => a.Uid == uid);
-                if (hit != null) result.Add(hit);
-            }
-            foreach (var a in all)
-                if (!result.Any(r => r.Uid == a.Uid)) result.Add(a);
-            return result;
-        }
-
-        /// <summary>读最近使用的系统 UniqueId</summary>
-        private List<string> LoadRecent()
-        {
-            // No file yields an empty list; blank lines are dropped.
-            if (!System.IO.File.Exists(_recentPath))
-                return new List<string>();
-            return System.IO.File.ReadAllLines(_recentPath)
-                .Where(l => !string.IsNullOrEmpty(l)).ToList();
-        }
-
-        /// <summary>保存选中系统 UniqueId 到最近列表头部</summary>
-        private void SaveRecent(string uid, List<string> existing)
-        {
-            // Mutates the list passed in: the id moves to the front without duplicates and the
-            // list is capped at 10.
-            existing.Remove(uid);
-            existing.Insert(0, uid);
-            if (existing.Count > 10)
-                existing.RemoveRange(10, existing.Count - 10);
-            System.IO.Directory.CreateDirectory(
-                System.IO.Path.GetDirectoryName(_recentPath));
-            System.IO.File.WriteAllLines(_recentPath, existing);
         }
 
         /// <summary>取元素的全部接头</summary>

@@ -474,8 +474,8 @@ namespace ReportConvertPluginPro.Views
                     // end also covers files that later fail or produce no output.
                     allCollisionRecords.AddRange(original);
 
-                    bool isAColumn = WorkAreaEvaluator.IsColumnHost(original, isModelA: true);
-                    bool isBColumn = WorkAreaEvaluator.IsColumnHost(original, isModelA: false);
+                    bool isAColumn = WorkAreaEvaluator.IsColumnHost(original, isColumnA: true);
+                    bool isBColumn = WorkAreaEvaluator.IsColumnHost(original, isColumnA: false);
 
                     Document linkDocA = null, linkDocB = null;
                     Autodesk.Revit.DB.Transform linkTransA = null, linkTransB = null;

@@ -6,14 +6,16 @@ namespace SystemFixer
 {
     /// <summary>
     /// Confirmed becomes true only through OK or a double-click with an item selected; any other
-    /// close leaves it false.
+    /// close leaves it false. 选参照 closes it unconfirmed with ReferenceMode set.
     /// </summary>
-    public class SystemPickerWindow : Window
+    public class SfSystemPickerWindow : Window
     {
         public SfSysInfo Selected { get; private set; }
         public bool Confirmed { get; private set; }
+        /// <summary>选了"选参照"：由调用方再点一根参照管线取系统</summary>
+        public bool ReferenceMode { get; private set; }
 
-        public SystemPickerWindow(List<SfSysInfo> systems, string title)
+        public SfSystemPickerWindow(List<SfSysInfo> systems, string title)
         {
             Title = "系统修复 — 选择目标系统";
             Width = 420;
@@ -80,6 +82,16 @@ namespace SystemFixer
                 if (Selected != null) { Confirmed = true; Close(); }
             };
             panel.Children.Add(ok);
+
+            var reference = new Button
+            {
+                Content = "选参照",
+                Width = 70,
+                Height = 28,
+                Margin = new Thickness(0, 0, 8, 0),
+            };
+            reference.Click += (s, e) => { ReferenceMode = true; Confirmed = false; Close(); };
+            panel.Children.Add(reference);
 
             var cancel = new Button
             {
