@@ -46,7 +46,8 @@ namespace SysMapper
                     .OfClass(typeof(Pipe)).WhereElementIsNotElementType().GetElementCount();
                 // The estimate only counts elements, so the preflight runs before the full element
                 // list is built.
-                ScalePreflight.CheckOrAsk(estimate, uiApp);
+                if (!ScalePreflight.CheckOrAsk(estimate, uiApp))
+                    return Result.Cancelled;
 
                 List<Element> elements2 = new FilteredElementCollector(doc)
                     .WherePasses(new LogicalOrFilter(
