@@ -8,7 +8,6 @@ using RevitHost;
 using Xunit;
 
 // Model resets the host's static session (queues, pending external events): one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class Arbitrary3DTests
 {
