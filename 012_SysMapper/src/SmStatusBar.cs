@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 using Autodesk.Revit.UI;
 
 namespace SysMapper
@@ -13,19 +12,10 @@ namespace SysMapper
         extension(UIApplication app)
         {
             /// <summary>
-            /// Without a main window handle, or without a status bar under it, setting does nothing
-            /// and getting returns an empty string.
+            /// Without a main window handle, or without a status bar under it, setting does nothing.
             /// </summary>
             public string StatusText
             {
-                get
-                {
-                    IntPtr bar = FindStatusBar(app.MainWindowHandle);
-                    if (bar == IntPtr.Zero) return "";
-                    var sb = new StringBuilder(GetWindowTextLength(bar) + 1);
-                    GetWindowText(bar, sb, sb.Capacity);
-                    return sb.ToString();
-                }
                 set
                 {
                     IntPtr bar = FindStatusBar(app.MainWindowHandle);
@@ -44,11 +34,5 @@ namespace SysMapper
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern bool SetWindowText(IntPtr hWnd, string text);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetWindowTextLength(IntPtr hWnd);
     }
 }

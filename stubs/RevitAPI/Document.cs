@@ -287,8 +287,9 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private int _mark;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public Transaction(Document doc, string name) { _doc = doc; Name = name; }
-        public string Name { get; }
+        private readonly string _name;
+        public Transaction(Document doc, string name) { _doc = doc; _name = name; }
+        public string GetName() => _name;
         public TransactionStatus Start()
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
@@ -319,8 +320,9 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private int _mark;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
-        public TransactionGroup(Document doc, string name) { _doc = doc; Name = name; }
-        public string Name { get; }
+        private readonly string _name;
+        public TransactionGroup(Document doc, string name) { _doc = doc; _name = name; }
+        public string GetName() => _name;
         public TransactionStatus Start() { _mark = _doc.Undo.Count; _doc.OpenGroups++; return _status = TransactionStatus.Started; }
         public TransactionStatus Assimilate() => Close(TransactionStatus.Committed);
         public TransactionStatus Commit() => Close(TransactionStatus.Committed);
