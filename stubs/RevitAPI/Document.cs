@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
         private string _name = "";
         private bool _pinned;
         internal Element() { }
-        public Document Document => Doc;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; }
         public virtual string Name
@@ -103,14 +102,10 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; internal set; }
         public bool HasValue => Value != null;
-        public Element Element => Owner;
         public double AsDouble() => Value is double d ? d : Value is int i ? i : 0;
-        public int AsInteger() => Value is int i ? i : 0;
         public string AsString() => StorageType == StorageType.String ? Value as string : null;
-        public string AsValueString() => Value is ElementId id ? Owner.Doc?.GetElement(id)?.Name : Value?.ToString();
         public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
         public bool Set(double v) => Put(StorageType.Double, v);
-        public bool Set(int v) => Put(StorageType.Integer, v);
         public bool Set(string v) => Put(StorageType.String, v);
         public bool Set(ElementId v) => Put(StorageType.ElementId, v);
         private bool Put(StorageType t, object v)
@@ -127,8 +122,6 @@ namespace Autodesk.Revit.DB
     {
         internal ParameterSet() { }
         internal readonly List<Parameter> Items = new List<Parameter>();
-        public int Size => Items.Count;
-        public bool IsEmpty => Items.Count == 0;
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
@@ -169,7 +162,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementSet : IEnumerable
     {
         internal readonly List<Element> Items = new List<Element>();
-        public int Size => Items.Count;
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
@@ -210,7 +202,6 @@ namespace Autodesk.Revit.DB
         }
         public string Title { get; internal set; } = "Project1";
         public string PathName { get; internal set; } = "";
-        public bool IsLinked { get; internal set; }
         public View ActiveView { get; internal set; }
         public ProjectLocation ActiveProjectLocation => All.OfType<ProjectLocation>().FirstOrDefault();
 
@@ -287,9 +278,7 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private int _mark;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
-        private readonly string _name;
-        public Transaction(Document doc, string name) { _doc = doc; _name = name; }
-        public string GetName() => _name;
+        public Transaction(Document doc, string name) { _doc = doc; }
         public TransactionStatus Start()
         {
             if (_status == TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
@@ -310,8 +299,6 @@ namespace Autodesk.Revit.DB
             _doc.Rollback(_mark);
             return _status = TransactionStatus.RolledBack;
         }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 
@@ -320,12 +307,9 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         private int _mark;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
-        private readonly string _name;
-        public TransactionGroup(Document doc, string name) { _doc = doc; _name = name; }
-        public string GetName() => _name;
+        public TransactionGroup(Document doc, string name) { _doc = doc; }
         public TransactionStatus Start() { _mark = _doc.Undo.Count; _doc.OpenGroups++; return _status = TransactionStatus.Started; }
         public TransactionStatus Assimilate() => Close(TransactionStatus.Committed);
-        public TransactionStatus Commit() => Close(TransactionStatus.Committed);
         public TransactionStatus RollBack()
         {
             if (_status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The group has not been started.");
@@ -357,13 +341,6 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => _type.IsInstanceOfType(e);
     }
 
-    public partial class ElementCategoryFilter : ElementQuickFilter
-    {
-        private readonly int _cat;
-        public ElementCategoryFilter(BuiltInCategory bic) { _cat = (int)bic; }
-        internal override bool Passes(Element e) => e.Category != null && e.Category.Id.IntegerValue == _cat;
-    }
-
     public partial class LogicalOrFilter : ElementLogicalFilter
     {
         private readonly ElementFilter _a, _b;
@@ -390,8 +367,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WherePasses(ElementFilter f) => Where(f.Passes);
         public Element FirstElement() => _q.FirstOrDefault();
         public int GetElementCount() => _q.Count();
-        public ICollection<ElementId> ToElementIds() => _q.Select(e => e.Id).ToList();
-        public IList<Element> ToElements() => _q.ToList();
         public IEnumerator<Element> GetEnumerator() => _q.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }

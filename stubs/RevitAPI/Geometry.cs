@@ -168,8 +168,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
             return new Line(p0, p1);
         }
-        public XYZ Direction => (_p1 - _p0).Normalize();
-        public XYZ Origin => _p0;
         public override double Length => _p0.DistanceTo(_p1);
         public override XYZ Evaluate(double parameter, bool normalized)
             => _p0 + (_p1 - _p0) * (normalized ? parameter : parameter / Length);
@@ -186,8 +184,6 @@ namespace Autodesk.Revit.DB
         { _c = center; _r = radius; _a0 = a0; _a1 = a1; _x = xAxis.Normalize(); _y = yAxis.Normalize(); }
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
             => new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
-        public XYZ Center => _c;
-        public double Radius => _r;
         public override double Length => _r * Math.Abs(_a1 - _a0);
         public override XYZ Evaluate(double parameter, bool normalized)
         {

@@ -22,7 +22,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; internal set; }
         public Domain Domain { get; }
         public ConnectorType ConnectorType => ConnectorType.AnyEnd;
-        public ConnectorManager ConnectorManager => (Owner as MEPCurve)?.ConnectorManager ?? (Owner as FamilyInstance)?.MEPModel?.ConnectorManager;
         public Transform CoordinateSystem
         {
             get
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.DB
         }
         public bool IsConnected => Refs.Count > 0;
         public ConnectorSet AllRefs { get { var s = new ConnectorSet(); s.Items.AddRange(Refs); return s; } }
-        public bool IsConnectedTo(Connector other) => Refs.Contains(other);
 
         /// <summary>Joins two end connectors that stand at the same point.</summary>
         public void ConnectTo(Connector other)
@@ -44,11 +42,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The connectors are not at the same position.");
             Owner.Doc.Change(Owner, () => { Join(this, other); return () => Split(this, other); });
         }
-        public void DisconnectFrom(Connector other)
-        {
-            if (!Refs.Contains(other)) return;
-            Owner.Doc.Change(Owner, () => { Split(this, other); return () => Join(this, other); });
-        }
         internal static void Join(Connector a, Connector b) { if (!a.Refs.Contains(b)) a.Refs.Add(b); if (!b.Refs.Contains(a)) b.Refs.Add(a); }
         internal static void Split(Connector a, Connector b) { a.Refs.Remove(b); b.Refs.Remove(a); }
     }
@@ -56,18 +49,14 @@ namespace Autodesk.Revit.DB
     public partial class ConnectorSet : IEnumerable
     {
         internal readonly List<Connector> Items = new List<Connector>();
-        public int Size => Items.Count;
-        public bool IsEmpty => Items.Count == 0;
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     public partial class ConnectorManager
     {
         internal readonly List<Connector> List = new List<Connector>();
-        internal ConnectorManager(Element owner) { Owner = owner; }
-        public Element Owner { get; }
+        internal ConnectorManager(Element owner) { }
         public ConnectorSet Connectors { get { var s = new ConnectorSet(); s.Items.AddRange(List); return s; } }
-        public ConnectorSet UnusedConnectors { get { var s = new ConnectorSet(); s.Items.AddRange(List.Where(c => !c.IsConnected)); return s; } }
     }
 
     /// <summary>Joins kept across a delete, so that an undo brings them back.</summary>
@@ -115,15 +104,6 @@ namespace Autodesk.Revit.DB
     public partial class MEPSystem : Element
     {
         internal MEPSystem() { }
-        public ElementSet Elements
-        {
-            get
-            {
-                var s = new ElementSet();
-                s.Items.AddRange(Doc.All.OfType<MEPCurve>().Where(c => c.SystemTypeId == TypeId));
-                return s;
-            }
-        }
     }
 
     public abstract partial class MEPCurve : Element
@@ -143,9 +123,6 @@ namespace Autodesk.Revit.DB
             }
         }
         public Level ReferenceLevel { get => Doc.GetElement(LevelId) as Level; set => LevelId = value.Id; }
-        public double Diameter => get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.AsDouble() ?? 0;
-        public double Width => get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM)?.AsDouble() ?? 0;
-        public double Height => get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)?.AsDouble() ?? 0;
 
         /// <summary>Places the curve with one end connector at each end (model building and Create).</summary>
         internal void Place(Curve c)
@@ -265,7 +242,6 @@ namespace Autodesk.Revit.DB
                     });
             }
         }
-        public static void MoveElement(Document doc, ElementId id, XYZ translation) => MoveElements(doc, new List<ElementId> { id }, translation);
     }
 
     public partial class Document

@@ -132,7 +132,6 @@ namespace Autodesk.Revit.UI
         public Rectangle GetWindowRectangle() => Window;
         public IList<XYZ> GetZoomCorners() => Corners.ToList();
         public void ZoomAndCenterRectangle(XYZ corner1, XYZ corner2) { Corners = new List<XYZ> { corner1, corner2 }; }
-        public void ZoomToFit() { }
     }
 
     public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
@@ -146,7 +145,6 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string FooterText { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
         public void AddCommandLink(TaskDialogCommandLinkId id, string text) { _links.Add($"[{id}] {text}"); }
@@ -185,7 +183,6 @@ namespace Autodesk.Revit.UI
             HostSession.Pending.Add(this);
             return ExternalEventRequest.Accepted;
         }
-        public bool IsPending => HostSession.Pending.Contains(this);
         public void Dispose() { HostSession.Pending.Remove(this); }
     }
 
@@ -226,7 +223,6 @@ namespace Autodesk.Revit.UI
             return b;
         }
         public IList<RibbonItem> GetItems() => Items.ToList();
-        public void AddSeparator() { }
     }
 
     public abstract partial class RibbonItemData
@@ -234,7 +230,6 @@ namespace Autodesk.Revit.UI
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
     }
 
     public partial class ButtonData : RibbonItemData
@@ -261,7 +256,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class PushButton : RibbonItem
@@ -281,10 +275,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : EventArgs
-    {
-        public void SetRaiseWithoutDelay() { }
-    }
+    public class IdlingEventArgs : EventArgs { }
 }
 
 namespace Autodesk.Revit.UI.Selection
@@ -318,17 +309,6 @@ namespace Autodesk.Revit.UI.Selection
         }
         public Reference PickObject(ObjectType objectType, string statusPrompt) => Next(null, statusPrompt)[0];
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => Next(selectionFilter, statusPrompt)[0];
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => Next(null, statusPrompt);
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => Next(selectionFilter, statusPrompt);
-        public XYZ PickPoint(string statusPrompt)
-        {
-            HostSession.Out.WriteLine("[Pick] " + statusPrompt);
-            if (HostSession.Picks.Count == 0 || HostSession.Picks.Peek().Count == 0)
-            {
-                if (HostSession.Picks.Count > 0) HostSession.Picks.Dequeue();
-                throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user aborted the pick operation.");
-            }
-            return HostSession.Picks.Dequeue()[0].GlobalPoint;
-        }
     }
 }

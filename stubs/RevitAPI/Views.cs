@@ -6,7 +6,6 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     public enum ViewFamily { Invalid = 0, ThreeDimensional = 1, FloorPlan = 2, CeilingPlan = 3, Section = 4, Elevation = 5, Drafting = 6 }
-    public enum ViewType { Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Section = 5, DraftingView = 6 }
     public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 1, AsDependent = 2 }
 
     public partial class ViewFamilyType : ElementType
@@ -20,7 +19,6 @@ namespace Autodesk.Revit.DB
         internal View() { }
         internal HashSet<ElementId> Isolated;
         private BoundingBoxXYZ _crop = new BoundingBoxXYZ();
-        public ViewType ViewType { get; internal set; }
         public bool IsTemplate { get; internal set; }
         public Level GenLevel => Doc?.GetElement(LevelId) as Level;
         public bool CropBoxActive { get; set; }
@@ -75,7 +73,6 @@ namespace Autodesk.Revit.DB
             get => _active;
             set => Doc.Change(this, () => { var o = _active; _active = value; return () => _active = o; });
         }
-        public bool IsPerspective { get; internal set; }
         public BoundingBoxXYZ GetSectionBox() => _box == null ? null : Copy(_box);
         public void SetSectionBox(BoundingBoxXYZ box)
         {
@@ -91,7 +88,7 @@ namespace Autodesk.Revit.DB
             doc.AssertTransaction();
             if (!(doc.GetElement(viewFamilyTypeId) is ViewFamilyType vft) || vft.ViewFamily != ViewFamily.ThreeDimensional)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewFamilyTypeId is not a 3D view family type.");
-            var v = new View3D { ViewType = ViewType.ThreeD, TypeId = viewFamilyTypeId };
+            var v = new View3D { TypeId = viewFamilyTypeId };
             int n = 1;
             while (doc.All.OfType<View>().Any(x => x.Name == "{3D} " + n)) n++;
             v.SetNameQuiet("{3D} " + n);
@@ -106,7 +103,6 @@ namespace Autodesk.Revit.DB
     {
         internal Level() { }
         public double Elevation { get; internal set; }
-        public double ProjectElevation => Elevation;
     }
 
     public partial class Grid : DatumPlane

@@ -51,14 +51,14 @@ namespace RevitHost
 
         public ViewPlan Plan(string name, Level level, bool open = true, bool active = false, int id = 0)
         {
-            var v = Add(new ViewPlan { LevelId = level.Id, ViewType = ViewType.FloorPlan, TypeId = PlanType.Id }, name, BuiltInCategory.OST_Views, id);
+            var v = Add(new ViewPlan { LevelId = level.Id, TypeId = PlanType.Id }, name, BuiltInCategory.OST_Views, id);
             Open(v, open, active);
             return v;
         }
 
         public View3D View3D(string name, BoundingBoxXYZ sectionBox = null, bool open = true, bool active = false, int id = 0)
         {
-            var v = Add(new View3D { ViewType = ViewType.ThreeD, TypeId = View3DType.Id }, name, BuiltInCategory.OST_Views, id);
+            var v = Add(new View3D { TypeId = View3DType.Id }, name, BuiltInCategory.OST_Views, id);
             if (sectionBox != null) v.SetSectionBox(sectionBox);
             Open(v, open, active);
             return v;
