@@ -14,11 +14,11 @@ using Xunit;
 // sides' ids, keeps a row when either end is in the work area and neither end is excluded, sends rows
 // whose two ids are both missing to "<name>_异常" and writes the rest with ConvertWithFilter.
 // Convert below makes those calls in that order.
-public class ReportConvertTests : IDisposable
+public class ReportConvertProTests : IDisposable
 {
     // SettingsStore keeps its folder under ApplicationData, read once; point it at a temp folder first.
     private static readonly string AppData = Path.Combine(Path.GetTempPath(), "rcp-appdata");
-    static ReportConvertTests()
+    static ReportConvertProTests()
     {
         if (Directory.Exists(AppData)) Directory.Delete(AppData, true);
         Directory.CreateDirectory(AppData);
