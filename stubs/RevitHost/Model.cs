@@ -180,10 +180,8 @@ namespace RevitHost
         /// <summary>One pick action: the element(s) picked, each at a point (null: the element's middle).</summary>
         public void Pick(params (Element e, XYZ point)[] picks)
             => HostSession.Picks.Enqueue(picks.Select(p => new Reference(p.e.Id, p.point ?? Middle(p.e))).ToList());
-        public void PickEsc() => HostSession.Picks.Enqueue(new List<Reference>());
         public void Answer(TaskDialogResult r) => HostSession.Answers.Enqueue(r);
         public IReadOnlyList<string> Dialogs => HostSession.Dialogs;
-        public static System.IO.TextWriter Output { get => HostSession.Out; set => HostSession.Out = value; }
 
         private static XYZ Middle(Element e)
             => e.Location is LocationCurve lc ? lc.Curve.Evaluate(0.5, true) : (e.Location as LocationPoint)?.Point ?? XYZ.Zero;
@@ -202,7 +200,7 @@ namespace RevitHost
         public Dictionary<ElementId, string> Snapshot()
             => Doc.All.ToDictionary(e => e.Id, Describe);
 
-        public string Describe(Element e)
+        private string Describe(Element e)
         {
             string s = $"{e.GetType().Name} {e.Id} \"{e.Name}\"";
             if (e.Location is LocationCurve lc) s += $" {P(lc.Curve.GetEndPoint(0))}->{P(lc.Curve.GetEndPoint(1))}";
