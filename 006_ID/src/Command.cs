@@ -102,7 +102,12 @@ namespace ID生三维
             // 6. 隔离临时显示模式
             if (win.IsolateElements)
             {
-                target3DView.IsolateElementsTemporary(elementIds);
+                using (Transaction t = new Transaction(doc, "隔离临时显示"))
+                {
+                    t.Start();
+                    target3DView.IsolateElementsTemporary(elementIds);
+                    t.Commit();
+                }
             }
 
             // 7. 激活视图并选中构件

@@ -202,6 +202,11 @@ namespace SysMapper
                 string refs = Pt(origStart) + Pt(origEnd);
                 Curve curA = (aRe.Location as LocationCurve).Curve;
                 string preA = Pt(curA.GetEndPoint(0)) + Pt(curA.GetEndPoint(1));
+                // The joint C holds at the original end is handed back to A after the stretch.
+                Connector joinedAtEnd = SmMEPHelper.GetConnectors(bRe)
+                    .Where(c => c.Origin.IsAlmostEqualTo(origStart) || c.Origin.IsAlmostEqualTo(origEnd))
+                    .SelectMany(c => c.AllRefs.Cast<Connector>())
+                    .FirstOrDefault(r => r.Owner.Id != bId && r.ConnectorType != ConnectorType.Logical);
                 // C must go before A is stretched back over the space it occupied.
                 doc.Delete(bId);
                 // A line is rebuilt from the recorded endpoints. Other curve types get the
@@ -210,6 +215,8 @@ namespace SysMapper
                     ? Line.CreateBound(origStart, origEnd)
                     : curve;
                 (aRe.Location as LocationCurve).Curve = newCurve;
+                if (joinedAtEnd != null)
+                    SmMEPHelper.GetConnectors(aRe).FirstOrDefault(c => c.Origin.IsAlmostEqualTo(joinedAtEnd.Origin))?.ConnectTo(joinedAtEnd);
                 doc.Regenerate();
                 Curve curR = (aRe.Location as LocationCurve).Curve;
                 string postA = Pt(curR.GetEndPoint(0)) + Pt(curR.GetEndPoint(1));

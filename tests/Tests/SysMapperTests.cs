@@ -113,6 +113,7 @@ public class SysMapperTests
         // the duct is joined at both ends: fixed through break, stub and restore
         Assert.Equal("送风", SystemTypeName(doc, dst.d));
         Assert.True(((LocationCurve)dst.d.Location).Curve.GetEndPoint(1).DistanceTo(new XYZ(10, 5, 3)) < 1e-6);
+        Assert.All(SmMEPHelper.GetConnectors(dst.d), c => Assert.IsType<FamilyInstance>(Assert.Single(c.AllRefs.Cast<Connector>()).Owner));
         Assert.Equal(3, Curves(doc).Count);
         Assert.All(Curves(doc), e => Assert.NotNull(SmMEPHelper.GetMEPSystem(e)));
     }

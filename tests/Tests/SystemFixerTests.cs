@@ -128,9 +128,9 @@ public class SystemFixerTests
     {
         var m = new RevitHost.Model();
         var water = m.SystemType("给水", piping: true);
-        P(m, 0, 10, water); Coupling(m, 10);
+        P(m, 0, 10, water); var f1 = Coupling(m, 10);
         var g = P(m, 10.5, 20.5);
-        Coupling(m, 20.5); P(m, 21, 30, water);
+        var f2 = Coupling(m, 20.5); P(m, 21, 30, water);
         m.Ready();
         var id = g.Id;
 
@@ -142,6 +142,7 @@ public class SystemFixerTests
         var c = ((LocationCurve)g.Location).Curve;
         Assert.True(c.GetEndPoint(0).IsAlmostEqualTo(new XYZ(10.5, 0, 0)) && c.GetEndPoint(1).IsAlmostEqualTo(new XYZ(20.5, 0, 0)));
         Assert.Equal(3, m.Doc.All.OfType<Pipe>().Count());   // pieces and stubs are gone
+        Assert.Equal(new Element[] { f1, f2 }, Neighbours(g).OrderBy(e => e.Id.IntegerValue));   // joined again at both ends
     }
 
     [Fact]
