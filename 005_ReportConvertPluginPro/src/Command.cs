@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Windows;
 using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -30,8 +31,7 @@ namespace ReportConvertPluginPro
             var workArea = FindActiveWorkArea(store, appSettings, modelPath);
             if (workArea == null)
             {
-                var settingsWindow = new WorkAreaSettingsWindow(uidoc, store, appSettings, modelPath);
-                settingsWindow.ShowDialog();
+                ShowAndWait(new WorkAreaSettingsWindow(uidoc, store, appSettings, modelPath));
                 workArea = FindActiveWorkArea(store, appSettings, modelPath);
                 if (workArea == null) return Result.Cancelled;
             }
@@ -39,17 +39,23 @@ namespace ReportConvertPluginPro
             // 2. 过滤转化窗口
             var window = new FilterConvertWindow(uidoc, workArea, store, modelPath);
             if (window.InitFailed) return Result.Failed;
+            ShowAndWait(window);
 
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// Hiding a window for a pick ends ShowDialog, and the window is shown again from the
+        /// dispatcher; the command waits here until it is closed, so its host calls stay inside
+        /// the command.
+        /// </summary>
+        private static void ShowAndWait(Window window)
+        {
             bool closed = false;
             var frame = new DispatcherFrame();
             window.Closed += (s, e) => { closed = true; frame.Continue = false; };
             window.ShowDialog();
-            // Hiding the window for a pick ends ShowDialog, and the window is shown again from the
-            // dispatcher; the command waits here until it is closed, so its host calls stay inside
-            // the command.
             if (!closed) Dispatcher.PushFrame(frame);
-
-            return Result.Succeeded;
         }
 
         /// <summary>

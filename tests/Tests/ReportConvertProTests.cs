@@ -128,6 +128,23 @@ public class ReportConvertProTests : IDisposable
     }
 
     [Fact]
+    public void FilledRegionWithACentredHole_HoldsWhatIsBesideTheHole_NotWhatIsInIt()
+    {
+        var m = new RevitHost.Model();
+        var plan = m.Plan("1F", m.Level("1F", 0), open: true, active: true);
+        var ring = m.Region(plan, Square(0, 0, 20, 20).Concat(Square(7, 7, 13, 13)), "回字形");
+        Box(m, 1001, 10, 10);   // in the hole
+        Box(m, 1002, 3, 10);    // beside it
+        m.Ready();
+        var ids = new HashSet<int> { 1001, 1002 };
+
+        var wa = WorkAreaEvaluator.FromFilledRegions(m.Doc, new List<FilledRegion> { ring });
+        Assert.True(wa.Validate());
+        Assert.Equal(new[] { 1002 }, wa.EvaluateColumnIds(ids, null, null, out _));
+        Assert.Equal(new[] { 1002 }, new ExclusionEvaluator(m.Doc, new List<FilledRegion> { ring }).EvaluateExcluded(ids, out _));
+    }
+
+    [Fact]
     public void ConvertPlain_WritesEveryRowWithItsIds()
     {
         var file = Report("全部", (Pipe(11), Equip(12)), ("建筑.rvt : 墙 : 基本墙 : 200 : ID 13", "无 ID 的构件"));

@@ -76,7 +76,10 @@ public class RegionBoundary
             for (int j = 0; j < n; j++)
             {
                 if (i == j) continue;
-                if (PointInPolygon(centroids[i].cx, centroids[i].cy, allEdges[j]))
+                // Only a larger ring can enclose: the probe point of an outer ring around a
+                // centred hole lies inside that hole.
+                if (LoopArea(allEdges[j]) > LoopArea(allEdges[i]) &&
+                    PointInPolygon(centroids[i].cx, centroids[i].cy, allEdges[j]))
                 {
                     // When a ring's centroid lies inside several others, the one with the smallest
                     // area becomes its parent. Only rings left at -1 become outers, and each ring
