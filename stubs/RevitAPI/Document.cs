@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public partial class ElementId : IEquatable<ElementId>
     {
         public ElementId(int id) { IntegerValue = id; }
         public int IntegerValue { get; }
@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         public bool Equals(ElementId other) => !(other is null) && other.IntegerValue == IntegerValue;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => IntegerValue;
-        public int CompareTo(ElementId other) => IntegerValue.CompareTo(other.IntegerValue);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
         public override string ToString() => IntegerValue.ToString();
@@ -83,7 +82,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ElementType : Element { internal ElementType() { } }
 
-    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+    public enum StorageType { Double = 2, String = 3, ElementId = 4 }
 
     public partial class Definition
     {
@@ -156,14 +155,9 @@ namespace Autodesk.Revit.DB
                 Owner.Doc.Change(Owner, () => { _curve = value; (Owner as MEPCurve)?.SyncEnds(); return () => { _curve = old; (Owner as MEPCurve)?.SyncEnds(); }; });
             }
         }
-        internal void SetQuiet(Curve c) => _curve = c;
     }
 
-    public partial class ElementSet : IEnumerable
-    {
-        internal readonly List<Element> Items = new List<Element>();
-        public IEnumerator GetEnumerator() => Items.GetEnumerator();
-    }
+    public partial class ElementSet { }
 
     public partial class ProjectLocation : Element
     {
@@ -176,9 +170,8 @@ namespace Autodesk.Revit.DB
     {
         internal BasePoint() { }
         internal XYZ Pos = XYZ.Zero;
-        internal bool IsShared;
         public XYZ Position => Pos;
-        public static BasePoint GetProjectBasePoint(Document doc) => doc.All.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared);
+        public static BasePoint GetProjectBasePoint(Document doc) => doc.All.OfType<BasePoint>().FirstOrDefault();
     }
 
     /// <summary>The model: elements by id, with an undo log that transactions roll back.</summary>
@@ -271,7 +264,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
 
     public partial class Transaction : IDisposable
     {
@@ -331,17 +324,15 @@ namespace Autodesk.Revit.DB
     // ---- filters and the collector ----
 
     public abstract partial class ElementFilter { internal abstract bool Passes(Element e); }
-    public abstract partial class ElementQuickFilter : ElementFilter { }
-    public abstract partial class ElementLogicalFilter : ElementFilter { }
 
-    public partial class ElementClassFilter : ElementQuickFilter
+    public partial class ElementClassFilter : ElementFilter
     {
         private readonly Type _type;
         public ElementClassFilter(Type type) { _type = type; }
         internal override bool Passes(Element e) => _type.IsInstanceOfType(e);
     }
 
-    public partial class LogicalOrFilter : ElementLogicalFilter
+    public partial class LogicalOrFilter : ElementFilter
     {
         private readonly ElementFilter _a, _b;
         public LogicalOrFilter(ElementFilter a, ElementFilter b) { _a = a; _b = b; }
@@ -395,7 +386,6 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000279,
         OST_VolumeOfInterest = -2006000,
         OST_DetailComponents = -2002000,
-        OST_RvtLinks = -2001352,
         OST_GenericModel = -2000151,
     }
 
@@ -424,15 +414,11 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.ApplicationException
-    {
-        public ApplicationException(string message) : base(message) { }
-    }
-    public class OperationCanceledException : ApplicationException
+    public class OperationCanceledException : System.ApplicationException
     {
         public OperationCanceledException(string message) : base(message) { }
     }
-    public class InvalidOperationException : ApplicationException
+    public class InvalidOperationException : System.ApplicationException
     {
         public InvalidOperationException(string message) : base(message) { }
     }
@@ -440,7 +426,7 @@ namespace Autodesk.Revit.Exceptions
     {
         public ModificationOutsideTransactionException(string message) : base(message) { }
     }
-    public class ArgumentException : ApplicationException
+    public class ArgumentException : System.ApplicationException
     {
         public ArgumentException(string message) : base(message) { }
     }

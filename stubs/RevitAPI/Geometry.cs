@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class XYZ
     {
-        public XYZ() : this(0, 0, 0) { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -61,15 +60,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public abstract partial class GeometryObject { }
-
-    public enum SetComparisonResult { Disjoint = 4, Overlap = 8, Subset = 16, Superset = 32, Equal = 64 }
+    public enum SetComparisonResult { Disjoint = 4, Overlap = 8 }
 
     public partial class IntersectionResult
     {
-        internal IntersectionResult(XYZ p, double parameter) { XYZPoint = p; Parameter = parameter; }
+        internal IntersectionResult(XYZ p) { XYZPoint = p; }
         public XYZ XYZPoint { get; }
-        public double Parameter { get; }
         public double Distance { get; internal set; }
     }
 
@@ -81,7 +77,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A bound curve over the normalized parameter range [0, 1].</summary>
-    public abstract partial class Curve : GeometryObject
+    public abstract partial class Curve
     {
         public abstract XYZ Evaluate(double parameter, bool normalized);
         internal abstract XYZ Tangent(double t);
@@ -127,7 +123,7 @@ namespace Autodesk.Revit.DB
             }
             double tt = (lo + hi) / 2;
             var p = Evaluate(tt, true);
-            return new IntersectionResult(p, tt) { Distance = p.DistanceTo(point) };
+            return new IntersectionResult(p) { Distance = p.DistanceTo(point) };
         }
         public SetComparisonResult Intersect(Curve other, out IntersectionResultArray results)
         {
@@ -138,7 +134,7 @@ namespace Autodesk.Revit.DB
                 {
                     var p = SegmentIntersection(a[i - 1], a[i], b[j - 1], b[j]);
                     if (p != null && !results.Items.Any(r => r.XYZPoint.DistanceTo(p) < 1e-6))
-                        results.Items.Add(new IntersectionResult(p, Project(p).Parameter));
+                        results.Items.Add(new IntersectionResult(p));
                 }
             return results.Size > 0 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
         }
@@ -211,6 +207,5 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 }

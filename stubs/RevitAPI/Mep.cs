@@ -8,9 +8,9 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {
-    public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-    public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 3, Reference = 4, Logical = 8, BlankEnd = 128, AnyEnd = 129 }
-    public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
+    public enum Domain { DomainHvac = 1, DomainPiping = 3, DomainCableTrayConduit = 4 }
+    public enum ConnectorType { Logical = 8, AnyEnd = 129 }
+    public enum ConnectorProfileType { Round = 0, Rectangular = 1 }
 
     public partial class Connector
     {
@@ -122,7 +122,7 @@ namespace Autodesk.Revit.DB
                 return t == ElementId.InvalidElementId ? null : Doc.All.OfType<MEPSystem>().FirstOrDefault(s => s.TypeId == t);
             }
         }
-        public Level ReferenceLevel { get => Doc.GetElement(LevelId) as Level; set => LevelId = value.Id; }
+        public Level ReferenceLevel => Doc.GetElement(LevelId) as Level;
 
         /// <summary>Places the curve with one end connector at each end (model building and Create).</summary>
         internal void Place(Curve c)
@@ -268,7 +268,6 @@ namespace Autodesk.Revit.DB.Plumbing
         internal Pipe() { }
         internal override Domain CurveDomain => Domain.DomainPiping;
         internal override BuiltInParameter SystemTypeParameter => BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM;
-        public PipeType PipeType => Doc.GetElement(TypeId) as PipeType;
         public static Pipe Create(Document doc, ElementId pipeTypeId, ElementId levelId, Connector startConnector, XYZ endPoint)
             => CreateFrom<Pipe>(doc, pipeTypeId, levelId, startConnector, endPoint, null);
         public static Pipe Create(Document doc, ElementId pipeTypeId, ElementId levelId, Connector startConnector, Connector endConnector)

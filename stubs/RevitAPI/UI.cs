@@ -10,21 +10,19 @@ using Autodesk.Revit.UI.Selection;
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
+    public enum TransactionMode { Manual = 1 }
     public enum RegenerationOption { Manual = 1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 
@@ -48,7 +46,7 @@ namespace Autodesk.Revit.UI
         internal static readonly Queue<TaskDialogResult> Answers = new Queue<TaskDialogResult>();
         internal static readonly List<string> Dialogs = new List<string>();
         internal static readonly List<ExternalEvent> Pending = new List<ExternalEvent>();
-        internal static TextWriter Out = Console.Out;
+        internal static readonly TextWriter Out = Console.Out;
 
         internal static void Reset()
         {
@@ -84,9 +82,8 @@ namespace Autodesk.Revit.UI
 
     public partial class UIApplication
     {
-        internal static UIApplication Current;
-        internal UIApplication(UIDocument doc) { ActiveUIDocument = doc; Current = this; }
-        public UIDocument ActiveUIDocument { get; internal set; }
+        internal UIApplication(UIDocument doc) { ActiveUIDocument = doc; }
+        public UIDocument ActiveUIDocument { get; }
         public IntPtr MainWindowHandle => IntPtr.Zero;
         public event EventHandler<IdlingEventArgs> Idling;
 
@@ -134,15 +131,15 @@ namespace Autodesk.Revit.UI
         public void ZoomAndCenterRectangle(XYZ corner1, XYZ corner2) { Corners = new List<XYZ> { corner1, corner2 }; }
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    public enum TaskDialogCommandLinkId { None = 0, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogResult { None = 0, Cancel = 2, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003 }
+    [Flags] public enum TaskDialogCommonButtons { Yes = 2, No = 4, Cancel = 8 }
 
     public partial class TaskDialog
     {
         private readonly List<string> _links = new List<string>();
         public TaskDialog(string title) { Title = title; }
-        public string Title { get; set; }
+        public string Title { get; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
@@ -165,13 +162,11 @@ namespace Autodesk.Revit.UI
             HostSession.Show($"[TaskDialog] {title}: {mainInstruction}");
             return TaskDialogResult.Close;
         }
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
-            => new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = buttons }.Show();
     }
 
-    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1 }
 
-    public partial class ExternalEvent : IDisposable
+    public partial class ExternalEvent
     {
         internal readonly IExternalEventHandler Handler;
         private ExternalEvent(IExternalEventHandler handler) { Handler = handler; }
@@ -183,7 +178,6 @@ namespace Autodesk.Revit.UI
             HostSession.Pending.Add(this);
             return ExternalEventRequest.Accepted;
         }
-        public void Dispose() { HostSession.Pending.Remove(this); }
     }
 
     // ---- ribbon ----
@@ -214,7 +208,7 @@ namespace Autodesk.Revit.UI
     {
         internal readonly List<RibbonItem> Items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }
-        public string Name { get; set; }
+        public string Name { get; }
         public RibbonItem AddItem(RibbonItemData data)
         {
             if (Items.Any(i => i.Name == data.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("An item named \"" + data.Name + "\" already exists in the panel.");
@@ -235,10 +229,9 @@ namespace Autodesk.Revit.UI
     public partial class ButtonData : RibbonItemData
     {
         public ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; set; }
+        public string Text { get; }
         // Images are kept as plain objects so that a host without WPF can load the class.
-        internal object ImageValue, LargeImageValue;
-        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)ImageValue; set => ImageValue = value; }
+        internal object LargeImageValue;
         public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)LargeImageValue; set => LargeImageValue = value; }
     }
 
@@ -246,30 +239,27 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         { AssemblyName = assemblyName; ClassName = className; }
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
     }
 
     public abstract partial class RibbonItem
     {
-        protected RibbonItem(string name) { Name = name; }
+        protected RibbonItem(string name, string itemText, string toolTip) { Name = name; ItemText = itemText; ToolTip = toolTip; }
         public string Name { get; }
-        public string ItemText { get; set; }
-        public string ToolTip { get; set; }
+        public string ItemText { get; }
+        public string ToolTip { get; }
     }
 
     public partial class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData d) : base(d.Name)
+        internal PushButton(PushButtonData d) : base(d.Name, d.Text, d.ToolTip)
         {
-            ItemText = d.Text; ToolTip = d.ToolTip; AssemblyName = d.AssemblyName; ClassName = d.ClassName;
-            ImageValue = d.ImageValue; LargeImageValue = d.LargeImageValue;
+            AssemblyName = d.AssemblyName; ClassName = d.ClassName; LargeImageValue = d.LargeImageValue;
         }
-        internal object ImageValue, LargeImageValue;
+        internal object LargeImageValue;
         public string AssemblyName { get; }
         public string ClassName { get; }
-        public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)ImageValue; set => ImageValue = value; }
-        public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)LargeImageValue; set => LargeImageValue = value; }
     }
 }
 
@@ -280,7 +270,7 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4 }
+    public enum ObjectType { Element = 1 }
 
     public interface ISelectionFilter
     {

@@ -5,8 +5,8 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily { Invalid = 0, ThreeDimensional = 1, FloorPlan = 2, CeilingPlan = 3, Section = 4, Elevation = 5, Drafting = 6 }
-    public enum ViewDuplicateOption { Duplicate = 0, WithDetailing = 1, AsDependent = 2 }
+    public enum ViewFamily { ThreeDimensional = 1, FloorPlan = 2 }
+    public enum ViewDuplicateOption { Duplicate = 0 }
 
     public partial class ViewFamilyType : ElementType
     {
@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
         internal View() { }
         internal HashSet<ElementId> Isolated;
         private BoundingBoxXYZ _crop = new BoundingBoxXYZ();
-        public bool IsTemplate { get; internal set; }
+        public bool IsTemplate { get; }
         public Level GenLevel => Doc?.GetElement(LevelId) as Level;
         public bool CropBoxActive { get; set; }
         public BoundingBoxXYZ CropBox { get => _crop; set => _crop = value; }
@@ -68,11 +68,7 @@ namespace Autodesk.Revit.DB
         internal View3D() { }
         private BoundingBoxXYZ _box;
         private bool _active;
-        public bool IsSectionBoxActive
-        {
-            get => _active;
-            set => Doc.Change(this, () => { var o = _active; _active = value; return () => _active = o; });
-        }
+        public bool IsSectionBoxActive => _active;
         public BoundingBoxXYZ GetSectionBox() => _box == null ? null : Copy(_box);
         public void SetSectionBox(BoundingBoxXYZ box)
         {
@@ -81,7 +77,7 @@ namespace Autodesk.Revit.DB
         }
         internal override void CopiedFrom(View source) { _box = ((View3D)source)._box; }
         private static BoundingBoxXYZ Copy(BoundingBoxXYZ b)
-            => new BoundingBoxXYZ { Min = b.Min, Max = b.Max, Transform = new Transform(b.Transform ?? Transform.Identity), Enabled = b.Enabled };
+            => new BoundingBoxXYZ { Min = b.Min, Max = b.Max, Transform = new Transform(b.Transform ?? Transform.Identity) };
 
         public static View3D CreateIsometric(Document doc, ElementId viewFamilyTypeId)
         {
@@ -130,9 +126,9 @@ namespace Autodesk.Revit.DB
     public partial class Rectangle
     {
         public Rectangle(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-        public int Left { get; set; }
-        public int Top { get; set; }
-        public int Right { get; set; }
-        public int Bottom { get; set; }
+        public int Left { get; }
+        public int Top { get; }
+        public int Right { get; }
+        public int Bottom { get; }
     }
 }
