@@ -46,10 +46,10 @@ namespace ReportConvertPluginPro
 
         /// <summary>
         /// Hiding a window for a pick ends ShowDialog, and the window is shown again from the
-        /// dispatcher; the command waits here until it is closed, so its host calls stay inside
+        /// dispatcher; the caller waits here until it is closed, so its host calls stay inside
         /// the command.
         /// </summary>
-        private static void ShowAndWait(Window window)
+        internal static void ShowAndWait(Window window)
         {
             bool closed = false;
             var frame = new DispatcherFrame();

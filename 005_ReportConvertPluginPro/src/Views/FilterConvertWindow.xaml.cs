@@ -98,7 +98,8 @@ namespace ReportConvertPluginPro.Views
                 {
                     Owner = this
                 };
-                if (settingsWindow.ShowDialog() == true)
+                Command.ShowAndWait(settingsWindow);
+                if (settingsWindow.JustSavedName != null)
                 {
                     // The active region is read from the appSettings instance handed to the
                     // dialog, not reloaded from the store. If no region matches the active name,
