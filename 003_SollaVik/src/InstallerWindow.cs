@@ -185,6 +185,8 @@ namespace SollaVik
             var cb2 = new CheckBox { Content="卸载", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(8,12,0,0) };
             cb2.Checked += (_,__) => { _uninstall=true; _act.Content="卸载"; _act.Background=new SolidColorBrush(Color.FromRgb(192,64,64)); dcb.IsEnabled=true; };
             cb2.Unchecked += (_,__) => { _uninstall=false; _act.Content="安装"; _act.Background=new SolidColorBrush(Color.FromRgb(91,110,239)); dcb.IsEnabled=false; dcb.IsChecked=false; };
+            // The boxes are new on every visit: they take the choice made on an earlier visit.
+            cb2.IsChecked = _uninstall; dcb.IsChecked = _delUserData;
             _main.Children.Add(cb2);
             _main.Children.Add(dcb);
 
@@ -196,7 +198,9 @@ namespace SollaVik
                 Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
                 if (MessageBox.Show("将卸载所有版本 MeldeRex 并删除全部配置和插件。\n此操作不可恢复。是否继续？", "全部卸载", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    FullUninstall();
+                    // A file in use (e.g. the DLL loaded by a running Revit) stops it; the window stays for another try.
+                    try { FullUninstall(); }
+                    catch (Exception ex) { MessageBox.Show("全部卸载未完成：" + ex.Message, "全部卸载", MessageBoxButton.OK, MessageBoxImage.Error); return; }
                     Close();
                 }
             };
@@ -238,18 +242,19 @@ namespace SollaVik
 
         /// <summary>
         /// This deletes only the named files and folders and leaves anything else in the folder.
-        /// One try wraps both loops, so the first failure silently skips whatever is left.
+        /// One try wraps both loops, so the first failure skips whatever is left and returns false.
         /// </summary>
-        private void DeleteUserData()
+        private bool DeleteUserData()
         {
             string p = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MeldeRex");
-            if (!Directory.Exists(p)) return;
+            if (!Directory.Exists(p)) return true;
             try {
                 foreach (var f in new[] { "plugins.json","builtin_tombstones.json","pending_cleanup.json","MeldeRex插件开发推荐标准.md" })
                 { string fp=Path.Combine(p,f); if(File.Exists(fp)) File.Delete(fp); }
                 foreach (var f in new[] { "Plugins","回收站","Icons" })
                 { string fp=Path.Combine(p,f); if(Directory.Exists(fp)) Directory.Delete(fp,true); }
-            } catch { }
+            } catch { return false; }
+            return true;
         }
 
         private void Start()
@@ -296,8 +301,8 @@ namespace SollaVik
                     // User data is removed only after every step succeeds. The error path stops
                     // the timer before this point.
                     bool deleteData = _uninstall && _delUserData;
-                    if (deleteData) DeleteUserData();
-                    _dt.Text = _uninstall?(deleteData?"✅ 卸载完成！用户数据已删除。":"✅ 卸载完成！"):"✅ 安装完成！新打开的 Revit 将使用新版本。";
+                    bool deleted = deleteData && DeleteUserData();
+                    _dt.Text = _uninstall?(deleteData?(deleted?"✅ 卸载完成！用户数据已删除。":"✅ 卸载完成！部分用户数据未能删除。"):"✅ 卸载完成！"):"✅ 安装完成！新打开的 Revit 将使用新版本。";
                     _dt.Foreground = new SolidColorBrush(Color.FromRgb(16,124,16));
                     _dt.Visibility=Visibility.Visible;
                     _cancel.Content="关闭"; _cancel.Visibility=Visibility.Visible;

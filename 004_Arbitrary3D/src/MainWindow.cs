@@ -225,7 +225,7 @@ namespace Arbitrary3D
                     // reaction is posted to the dispatcher.
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (_inPick) { Reset(); SetStatus("已取消"); }
+                        if (_picking) { Reset(); SetStatus("已取消"); }
                         else Close();
                     }), System.Windows.Threading.DispatcherPriority.Normal);
                 }

@@ -141,8 +141,9 @@ namespace Arbitrary3D
             if ( this.Request == null ) return;
 
             UIDocument uidoc = app.ActiveUIDocument;
-            Document doc = uidoc.Document;
-            View view = uidoc.ActiveView;
+            // With no open document the try below reports the failure through the callback.
+            Document doc = uidoc?.Document;
+            View view = uidoc?.ActiveView;
 
             try
             {
@@ -272,11 +273,11 @@ namespace Arbitrary3D
                 BoundingBoxXYZ bbox = new BoundingBoxXYZ();
                 bbox.Transform = tf;
                 bbox.Min = new XYZ( 0, 0, 0 );
-                // Local box: width along BasisX, the P1→P2 length along BasisY, and height up from
-                // bottomZ.
-                bbox.Max = new XYZ( uVal, hyp, totalH );
-                Logger.Log( "BBox: Max=(" + uVal.ToString( "F4" ) + "," + hyp.ToString( "F4" ) + "," + totalH.ToString( "F4" ) + ")" +
-                    " ft = (" + ( uVal * 304.8 ).ToString( "F0" ) + "," + ( hyp * 304.8 ).ToString( "F0" ) + "," + ( totalH * 304.8 ).ToString( "F0" ) + ") mm" );
+                // Local box: width along BasisX, the P1→P2 length in plan along BasisY, and height
+                // up from bottomZ.
+                bbox.Max = new XYZ( uVal, len, totalH );
+                Logger.Log( "BBox: Max=(" + uVal.ToString( "F4" ) + "," + len.ToString( "F4" ) + "," + totalH.ToString( "F4" ) + ")" +
+                    " ft = (" + ( uVal * 304.8 ).ToString( "F0" ) + "," + ( len * 304.8 ).ToString( "F0" ) + "," + ( totalH * 304.8 ).ToString( "F0" ) + ") mm" );
 
                 // ---- 创建/更新视图 ----
                 string boundViewName = this.Request.BoundViewName;

@@ -303,7 +303,7 @@ namespace ID生三维
                     // View names must be unique in a document. A second view made within the same
                     // second makes this throw; the undisposed transaction is rolled back and the
                     // catch reports the error.
-                    newView.Name = "三维视图 " + DateTime.Now.ToString("MM-dd HH:mm:ss");
+                    newView.Name = "三维视图 " + DateTime.Now.ToString("MM-dd HH-mm-ss");
                     t.Commit();
                 }
 

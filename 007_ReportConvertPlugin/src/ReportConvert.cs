@@ -341,11 +341,11 @@ document.addEventListener('DOMContentLoaded', restoreState);
             // Each run of characters other than ASCII letters, digits and CJK ideographs becomes
             // one underscore, giving a string usable inside a JS literal. For example, "Level 1-A"
             // with timestamp 1700000000 becomes "Level_1_A_1700000000".
-            string safeName = Regex.Replace(baseName + "_" + fileTimestamp, @"[^a-zA-Z0-9一-鿿]+", "_");
-            // Truncation cuts from the end, so with a long base name the timestamp is dropped
-            // first.
+            string safeName = Regex.Replace(baseName + "_", @"[^a-zA-Z0-9一-鿿]+", "_");
+            // Only the name is cut, so the timestamp always stays in the key.
             if (safeName.Length > 40)
                 safeName = safeName.Substring(0, 40);
+            safeName += fileTimestamp;
             // The three prefixes keep copy, filter and mark state apart in localStorage under one
             // shared name.
             string storageKey = "cc_" + safeName;

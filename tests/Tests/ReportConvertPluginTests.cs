@@ -11,10 +11,11 @@ public class ReportConvertPluginTests : IDisposable
 
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
-    private int Convert(string name, string html)
+    private int Convert(string name, string html, DateTime? written = null)
     {
         string path = Path.Combine(_dir, name + ".html");
         File.WriteAllText(path, html, Encoding.UTF8);
+        if (written != null) File.SetLastWriteTime(path, written.Value);
         var m = typeof(ReportConvertPlugin.ReportConvert).GetMethod("ConvertOne", BindingFlags.NonPublic | BindingFlags.Static);
         return (int)m.Invoke(null, new object[] { path });
     }
@@ -33,6 +34,20 @@ public class ReportConvertPluginTests : IDisposable
         Assert.Contains("<td class=\"col-id\" id=\"id-2\">7,8</td>", page);
         Assert.Contains("<td class=\"col-id\" id=\"id-3\"></td>", page);
     }
+
+    [Fact]
+    public void AReExportedReportWithALongNameGetsNewStorageKeys()
+    {
+        string name = "项目一期_机电综合_给排水与暖通_地下一层至三层_碰撞检查报告_2024版_第二轮";
+        string html = "<table><tr><td>1</td><td>ID 1</td><td>ID 2</td></tr></table>";
+        Convert(name, html, new DateTime(2024, 5, 1, 9, 0, 0));
+        string first = File.ReadAllText(Path.Combine(_dir, name + "_交互版.html"), Encoding.UTF8);
+        Convert(name, html, new DateTime(2024, 5, 8, 9, 0, 0));
+        string second = File.ReadAllText(Path.Combine(_dir, name + "_交互版.html"), Encoding.UTF8);
+        Assert.NotEqual(Key(first), Key(second));
+    }
+
+    private static string Key(string page) => System.Text.RegularExpressions.Regex.Match(page, "var STORAGE_KEY = '([^']*)'").Groups[1].Value;
 
     [Fact]
     public void AReportWithoutMatchingRowsWritesNoFile()

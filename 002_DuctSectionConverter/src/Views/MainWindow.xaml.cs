@@ -161,7 +161,8 @@ namespace DuctSectionConverter.Views
             {
                 // 轮询当前选择：单选矩形风管时切换到风管模式。
                 var uidoc = _uiApp.ActiveUIDocument;
-                if (uidoc == null) return;
+                // A selection in another open project is not this window's; Apply edits _doc.
+                if (uidoc == null || !uidoc.Document.Equals(_doc)) return;
                 var selIds = uidoc.Selection.GetElementIds();
                 // An empty or multiple selection keeps the current mode, so deselecting the duct
                 // does not leave duct mode.
