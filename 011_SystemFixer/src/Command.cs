@@ -361,12 +361,20 @@ namespace SystemFixer
                         + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt";
                     if (sfd.ShowDialog() == true)
                     {
-                        // Encoding.UTF8 writes a byte-order mark, so the Chinese text opens
-                        // correctly in common editors.
-                        System.IO.File.WriteAllText(sfd.FileName,
-                            detail.ToString(),
-                            System.Text.Encoding.UTF8);
-                        TaskDialog.Show("系统修复", "日志已保存至：\n" + sfd.FileName);
+                        // A log that cannot be written is reported here; the fixes made stay.
+                        try
+                        {
+                            // Encoding.UTF8 writes a byte-order mark, so the Chinese text opens
+                            // correctly in common editors.
+                            System.IO.File.WriteAllText(sfd.FileName,
+                                detail.ToString(),
+                                System.Text.Encoding.UTF8);
+                            TaskDialog.Show("系统修复", "日志已保存至：\n" + sfd.FileName);
+                        }
+                        catch (Exception ex)
+                        {
+                            TaskDialog.Show("系统修复", "日志保存失败：" + ex.Message);
+                        }
                     }
                 }
 

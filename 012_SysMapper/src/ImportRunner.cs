@@ -564,9 +564,14 @@ namespace SysMapper
                     };
                     if (sfd.ShowDialog() == true)
                     {
-                        // UTF-8 keeps the Chinese text of the log intact.
-                        File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
-                        TaskDialog.Show("系统映射", "日志已保存至：\n" + sfd.FileName);
+                        // A log that cannot be written is reported here; the committed fix stays.
+                        try
+                        {
+                            // UTF-8 keeps the Chinese text of the log intact.
+                            File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                            TaskDialog.Show("系统映射", "日志已保存至：\n" + sfd.FileName);
+                        }
+                        catch (Exception ex) { TaskDialog.Show("系统映射", $"日志保存失败：{ex.Message}"); }
                     }
                 }
 

@@ -354,13 +354,16 @@ namespace SysMapper
                     MaxPerpMm = maxPerp / SmMEPHelper.MmToFeet,
                     OverlapMm = overlap / SmMEPHelper.MmToFeet
                 };
-                // With equal MaxPerpMm the earlier candidate stays best and the later becomes
-                // second. The result therefore depends on candidate order when offsets tie.
+                // second is the nearest candidate of another UID than best. With equal MaxPerpMm
+                // the earlier candidate stays best, so the result depends on candidate order when
+                // offsets tie.
                 if (best == null || cur.MaxPerpMm < best.MaxPerpMm)
                 {
-                    second = best; best = cur;
+                    if (best != null && best.Segment.SystemUid != cur.Segment.SystemUid) second = best;
+                    best = cur;
                 }
-                else if (second == null || cur.MaxPerpMm < second.MaxPerpMm)
+                else if (cur.Segment.SystemUid != best.Segment.SystemUid
+                         && (second == null || cur.MaxPerpMm < second.MaxPerpMm))
                 {
                     second = cur;
                 }

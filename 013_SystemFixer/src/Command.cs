@@ -393,9 +393,14 @@ namespace SystemFixer
                     };
                     if (sfd.ShowDialog() == true)
                     {
-                        // Encoding.UTF8 writes a byte-order mark before the text.
-                        System.IO.File.WriteAllText(sfd.FileName, detail.ToString(), Encoding.UTF8);
-                        TaskDialog.Show("系统修复", "日志已保存至：\n" + sfd.FileName);
+                        // A log that cannot be written is reported here; the committed fix stays.
+                        try
+                        {
+                            // Encoding.UTF8 writes a byte-order mark before the text.
+                            System.IO.File.WriteAllText(sfd.FileName, detail.ToString(), Encoding.UTF8);
+                            TaskDialog.Show("系统修复", "日志已保存至：\n" + sfd.FileName);
+                        }
+                        catch (Exception ex) { TaskDialog.Show("系统修复", "日志保存失败：" + ex.Message); }
                     }
                 }
 

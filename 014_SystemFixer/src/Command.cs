@@ -382,7 +382,9 @@ namespace SystemFixer
             }
             finally { tx2?.Dispose(); }
 
-            return "打断→两段修复+" + resMerge
+            // Counted as a success only when both pieces were fixed and joined again.
+            return (resMerge == "已重连" && resA.StartsWith("成功") && resC.StartsWith("成功") ? "成功 ✅ " : "")
+                + "打断→两段修复+" + resMerge
                 + " (A=" + badId.IntegerValue + ":" + resA
                 + ", C=" + cId.IntegerValue + ":" + resC + ")";
         }

@@ -164,6 +164,10 @@ public class SysMapperTests
         var ambiguous = SmSegmentMatcher.BuildIndex(new List<SmSegmentRecord> { seg(0, "给水", "a"), seg(3, "中水", "b") });
         Assert.Null(SmSegmentMatcher.Match(gray, m.Doc, ambiguous, out var note));
         Assert.Contains("歧义", note);
+        // the two nearest are pieces of one system, a third system lies within 2 mm of them
+        var pieces = SmSegmentMatcher.BuildIndex(new List<SmSegmentRecord> { seg(0, "给水", "a"), seg(1.5, "给水", "a"), seg(2.5, "中水", "b") });
+        Assert.Null(SmSegmentMatcher.Match(gray, m.Doc, pieces, out note));
+        Assert.Contains("歧义", note);
 
         // a clear winner (offsets 1 mm vs 4 mm), and two pieces of one system, both match
         var clear = SmSegmentMatcher.BuildIndex(new List<SmSegmentRecord> { seg(5, "中水", "b"), seg(0, "给水", "a") });
