@@ -145,6 +145,23 @@ public class ReportConvertProTests : IDisposable
     }
 
     [Fact]
+    public void FilledRegionWithAnIslandInItsHole_HoldsWhatIsOnTheIsland()
+    {
+        var m = new RevitHost.Model();
+        var plan = m.Plan("1F", m.Level("1F", 0), open: true, active: true);
+        var ring = m.Region(plan, Square(0, 0, 30, 30).Concat(Square(5, 5, 25, 25)).Concat(Square(10, 10, 20, 20)), "岛");
+        Box(m, 1001, 15, 15);   // on the island
+        Box(m, 1002, 7, 15);    // in the hole around it
+        Box(m, 1003, 2, 15);    // on the outer ring
+        m.Ready();
+        var ids = new HashSet<int> { 1001, 1002, 1003 };
+
+        var wa = WorkAreaEvaluator.FromFilledRegions(m.Doc, new List<FilledRegion> { ring });
+        Assert.Equal(new[] { 1001, 1003 }, wa.EvaluateColumnIds(ids, null, null, out _).OrderBy(i => i));
+        Assert.Equal(new[] { 1001, 1003 }, new ExclusionEvaluator(m.Doc, new List<FilledRegion> { ring }).EvaluateExcluded(ids, out _).OrderBy(i => i));
+    }
+
+    [Fact]
     public void ConvertPlain_WritesEveryRowWithItsIds()
     {
         var file = Report("全部", (Pipe(11), Equip(12)), ("建筑.rvt : 墙 : 基本墙 : 200 : ID 13", "无 ID 的构件"));
@@ -180,6 +197,29 @@ public class ReportConvertProTests : IDisposable
         var bp = back.Models["Project1"];
         Assert.Null(bp.ActiveRegionName);
         Assert.Equal((WorkAreaSourceType.ViewRange, (int?)5), (bp.NamedRegions[0].SourceType, bp.NamedRegions[0].ViewId));
+    }
+
+    [Fact]
+    public void SettingsStore_KeepsTheWorkAreasOfAModelWhosePathHasAComma()
+    {
+        var store = new SettingsStore();
+        var app = new AppSettings();
+        const string path = @"D:\项目\A,B.rvt";
+        var a = store.GetOrCreateModel(app, path);
+        a.NamedRegions.Add(new NamedWorkArea { Name = "1F", SourceType = WorkAreaSourceType.ScopeBox, ScopeBoxId = 42 });
+        a.ActiveRegionName = "1F";
+        store.GetOrCreateModel(app, "Project1").ActiveRegionName = "视图";
+        try
+        {
+            store.Save(app);
+            var back = new SettingsStore().Load();
+            Assert.Equal(new[] { path, "Project1" }, back.Models.Keys);
+            var ba = back.Models[path];
+            Assert.Equal(("1F", (int?)42), (ba.NamedRegions.Single().Name, ba.NamedRegions.Single().ScopeBoxId));
+            Assert.Equal("1F", ba.ActiveRegionName);
+            Assert.Equal("视图", back.Models["Project1"].ActiveRegionName);
+        }
+        finally { File.Delete(Path.Combine(AppData, "ReportConvertPro", "settings.json")); }
     }
 
     [Fact]

@@ -82,8 +82,9 @@ public class RegionBoundary
                     PointInPolygon(centroids[i].cx, centroids[i].cy, allEdges[j]))
                 {
                     // When a ring's centroid lies inside several others, the one with the smallest
-                    // area becomes its parent. Only rings left at -1 become outers, and each ring
-                    // is added as a hole of its direct parent only.
+                    // area becomes its parent. Rings at an even depth (left at -1, or an island in
+                    // a hole) become outers, and each ring is added as a hole of its direct parent
+                    // only.
                     if (parent[i] == -1) parent[i] = j;
                     else
                     {
@@ -98,7 +99,9 @@ public class RegionBoundary
         var result = new List<RegionBoundary>();
         for (int i = 0; i < n; i++)
         {
-            if (parent[i] == -1)
+            int depth = 0;
+            for (int p = parent[i]; p != -1; p = parent[p]) depth++;
+            if (depth % 2 == 0)
             {
                 var rb = new RegionBoundary();
                 rb.OuterEdges = allEdges[i];

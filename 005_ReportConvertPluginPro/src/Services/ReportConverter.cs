@@ -442,8 +442,10 @@ init();
         {
             // Plain mode always reports -1 for the work-area count, whatever was passed.
             int wa = mode == ConvertMode.Plain ? -1 : afterWorkAreaCount;
-            return GenerateInternal(filePath, filteredRecords, mode,
+            var result = GenerateInternal(filePath, filteredRecords, mode,
                 originalCount, wa, afterExclusionCount == -1 ? -1 : afterExclusionCount);
+            if (result.Success) result.NotFoundIds = notFoundIds;
+            return result;
         }
 
         /// <summary>

@@ -297,8 +297,8 @@ namespace ReportConvertPluginPro.Services
         }
 
         /// <summary>
-        /// Splits on commas only at depth 0, with {} and [] counted together. A trailing comma adds
-        /// no empty item: "1,2," gives two items and "" gives none.
+        /// Splits on commas only at depth 0 and outside quoted text, with {} and [] counted
+        /// together. A trailing comma adds no empty item: "1,2," gives two items and "" gives none.
         /// </summary>
         private static List<string> SplitArrayItems(string s)
         {
@@ -308,7 +308,8 @@ namespace ReportConvertPluginPro.Services
             for (int i = 0; i < s.Length; i++)
             {
                 char c = s[i];
-                if (c == '{' || c == '[') depth++;
+                if (c == '"') i = FindClosingQuote(s, i + 1);
+                else if (c == '{' || c == '[') depth++;
                 else if (c == '}' || c == ']') depth--;
                 else if (c == ',' && depth == 0)
                 {

@@ -123,6 +123,8 @@ namespace ReportConvertPluginPro.Views
                         ReportListText.Text = "（未选择）";
                         if (PickReportBtn != null) PickReportBtn.IsEnabled = false;
                         Step2Card.Opacity = 0.55;
+                        CheckReady();
+                        if (HintText != null) HintText.Text = "请先完成以上两步";
 
                         AreaText.Text = $"当前工作区域：{newWorkArea.Name ?? "(未命名)"}（{SourceText(newWorkArea.SourceType)}）";
 
@@ -570,6 +572,7 @@ namespace ReportConvertPluginPro.Views
                     }
 
                     // 4-2: 单独为异常记录生成异常报告
+                    bool abnormalWritten = false;
                     if (abnormalRecords.Count > 0)
                     {
                         try
@@ -581,7 +584,10 @@ namespace ReportConvertPluginPro.Views
                             // output, so it exists even when the main report is skipped or fails.
                             string abnormalPath = Path.Combine(dir, $"{baseName}_异常.html");
                             var abnormalConverter = new ReportConverter();
-                            abnormalConverter.ConvertFromRecords(abnormalPath, abnormalRecords, abnormalRecords.Count);
+                            var abnormalResult = abnormalConverter.ConvertFromRecords(abnormalPath, abnormalRecords, abnormalRecords.Count);
+                            // A failed write is listed among the failed files in the summary.
+                            abnormalWritten = abnormalResult.Success;
+                            if (!abnormalWritten) results.Add(abnormalResult);
                         }
                         catch { /* 异常报告生成失败不影响主流程 */ }
                     }
@@ -591,7 +597,7 @@ namespace ReportConvertPluginPro.Views
                     if (finalRecords.Count == 0)
                     {
                         // 主报告无记录，但可能异常记录有 → 给出提示
-                        if (abnormalRecords.Count > 0)
+                        if (abnormalWritten)
                         {
                             try
                             {
