@@ -88,13 +88,18 @@ namespace GridIntersectionPlugin
         }
 
         /// <summary>
-        /// Only the endpoints are kept, so any grid curve becomes the straight segment between
-        /// them, placed at targetZ.
+        /// The curve placed at targetZ: a straight grid becomes the segment between its endpoints,
+        /// an arc grid the arc through its endpoints and middle point.
         /// </summary>
         public static Curve FlattenCurve(Curve curve, double targetZ)
         {
             var p0 = curve.GetEndPoint(0);
             var p1 = curve.GetEndPoint(1);
+            if (curve is Arc)
+            {
+                var pm = curve.Evaluate(0.5, true);
+                return Arc.Create(new XYZ(p0.X, p0.Y, targetZ), new XYZ(p1.X, p1.Y, targetZ), new XYZ(pm.X, pm.Y, targetZ));
+            }
             return Line.CreateBound(
                 new XYZ(p0.X, p0.Y, targetZ),
                 new XYZ(p1.X, p1.Y, targetZ)

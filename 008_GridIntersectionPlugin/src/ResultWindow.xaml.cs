@@ -130,6 +130,7 @@ namespace GridIntersectionPlugin
                 _isPicking = false;
                 BtnPick.Content = "点击拾取位置";
                 StopMouseHook();
+                _inPick = false;
             }
             else
             {
@@ -258,6 +259,8 @@ namespace GridIntersectionPlugin
 
         private void CmbGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
+            // A combo still hidden is being filled by DoLocate, not chosen in by the user.
+            if (((System.Windows.Controls.ComboBox)sender).Visibility != System.Windows.Visibility.Visible) return;
             bool hasVisible1 = CmbGrid1.Visibility == System.Windows.Visibility.Visible;
             bool hasVisible2 = CmbGrid2.Visibility == System.Windows.Visibility.Visible;
 

@@ -52,7 +52,7 @@ namespace GridIntersectionPlugin.Windows
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
         static extern bool GetWindowRect(IntPtr hwnd, out RECT lpRect);
 
-        [DllImport("user32.dll", EntryPoint = "GetClassNameW")]
+        [DllImport("user32.dll", EntryPoint = "GetClassNameW", CharSet = CharSet.Unicode)]
         static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 
         [DllImport("user32.dll", EntryPoint = "PostMessage")]
@@ -530,7 +530,7 @@ namespace GridIntersectionPlugin.Windows
             try
             {
                 if (_viewHwnd == IntPtr.Zero || _overlayHwnd == IntPtr.Zero) return;
-                int lp = lParam.ToInt32();
+                int lp = unchecked((int)lParam.ToInt64());
                 // Casting to short sign-extends, so positions left of or above the primary monitor
                 // stay negative.
                 int x = (short)(lp & 0xFFFF);

@@ -405,8 +405,11 @@ namespace MEPStraighten
                         "请先取消固定（解锁图元）再试。");
             }
 
-            // anchor 新终点 = mover 外端在 anchor 轴线上的投影
-            double along = dirA.DotProduct(moverEnd - anchorFixed);
+            // anchor 新终点 = mover 外端（远端直通件随之删除时取其外端）在 anchor 轴线上的投影
+            XYZ reachEnd = farFitting != null && !keepFarFitting
+                ? GetConnectors(farFitting).OrderBy(c => c.Origin.DistanceTo(moverEnd)).Last().Origin
+                : moverEnd;
+            double along = dirA.DotProduct(reachEnd - anchorFixed);
             XYZ newEnd = anchorFixed + along * dirA;
 
             // 删除清单（保留 anchor）

@@ -101,7 +101,12 @@ namespace GridIntersectionPlugin
             XYZ flat0 = new XYZ(p0.X, p0.Y, targetZ);
             XYZ flat1 = new XYZ(p1.X, p1.Y, targetZ);
 
-            // An arc grid becomes the straight chord between its ends.
+            // An arc grid stays an arc, through its own middle point at the same height.
+            if (curve is Arc)
+            {
+                XYZ pm = curve.Evaluate(0.5, true);
+                return Arc.Create(flat0, flat1, new XYZ(pm.X, pm.Y, targetZ));
+            }
             return Line.CreateBound(flat0, flat1);
         }
 

@@ -180,6 +180,19 @@ namespace Autodesk.Revit.DB
         { _c = center; _r = radius; _a0 = a0; _a1 = a1; _x = xAxis.Normalize(); _y = yAxis.Normalize(); }
         public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
             => new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
+        /// <summary>The arc from end0 through pointOnArc to end1 (the circle through the three points).</summary>
+        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
+        {
+            XYZ a = end0 - end1, b = pointOnArc - end1, axb = a.CrossProduct(b);
+            if (axb.GetLength() < 1e-9)
+                throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("The points are collinear.");
+            XYZ center = end1 + (b * a.DotProduct(a) - a * b.DotProduct(b)).CrossProduct(axb) / (2 * axb.DotProduct(axb));
+            XYZ x = (end0 - center).Normalize(), y = (pointOnArc - end0).CrossProduct(end1 - pointOnArc).Normalize().CrossProduct(x);
+            XYZ v1 = end1 - center;
+            double a1 = Math.Atan2(v1.DotProduct(y), v1.DotProduct(x));
+            if (a1 <= 0) a1 += 2 * Math.PI;
+            return new Arc(center, (end0 - center).GetLength(), 0, a1, x, y);
+        }
         public override double Length => _r * Math.Abs(_a1 - _a0);
         public override XYZ Evaluate(double parameter, bool normalized)
         {

@@ -73,12 +73,39 @@ public class GridLocateTests
         Assert.Equal(1, results.Size);
         Assert.True(results[0].XYZPoint.DistanceTo(new XYZ(30, 30, 12)) < 1e-6);
 
-        // An arc grid becomes the straight chord between its ends, at the height asked for.
+        // An arc grid stays the same arc, at the height asked for.
         var arc = Arc.Create(new XYZ(0, 0, 3), 10, 0, Math.PI / 2, XYZ.BasisX, XYZ.BasisY);
-        var chord = GridLocate.FlattenCurve(arc, 12);
-        Assert.IsType<Line>(chord);
-        Assert.True(chord.GetEndPoint(0).DistanceTo(new XYZ(10, 0, 12)) < 1e-9);
-        Assert.True(chord.GetEndPoint(1).DistanceTo(new XYZ(0, 10, 12)) < 1e-9);
+        var flat = GridLocate.FlattenCurve(arc, 12);
+        Assert.IsType<Arc>(flat);
+        Assert.True(flat.GetEndPoint(0).DistanceTo(new XYZ(10, 0, 12)) < 1e-9);
+        Assert.True(flat.GetEndPoint(1).DistanceTo(new XYZ(0, 10, 12)) < 1e-9);
+        Assert.True(flat.Evaluate(0.5, true).DistanceTo(new XYZ(Math.Sqrt(50), Math.Sqrt(50), 12)) < 1e-9);
+    }
+
+    [Fact]
+    public void ArcGrid_CrossesWhereTheArcRuns_NotAtItsChord()
+    {
+        // Arc grid R: centre (0,0), radius 10, from (10,0) to (0,10). Grid 1 runs along Y at X = 5 and
+        // meets R at (5, 8.66); grid A runs along X at Y = 6.
+        var m = new RevitHost.Model();
+        var plan = m.Plan("1F", m.Level("1F", 0), open: true, active: true);
+        m.Grid("1", Line.CreateBound(new XYZ(5, -10, 0), new XYZ(5, 40, 0)));
+        m.Grid("R", Arc.Create(XYZ.Zero, 10, 0, Math.PI / 2, XYZ.BasisX, XYZ.BasisY));
+        m.Grid("A", Line.CreateBound(new XYZ(-10, 6, 0), new XYZ(40, 6, 0)));
+        m.Ready();
+        var onArc = new XYZ(5, Math.Sqrt(75), 0);
+
+        // Picking on the crossing of 1 and R names them (in either order), not 1 and A.
+        var (a, b) = GridLocate.FindNearestGrids(m.Doc, onArc, out _, out _);
+        Assert.Equal(new[] { "1", "R" }, new[] { a?.Name, b?.Name }.OrderBy(n => n));
+
+        // Locating "1,R" finds the crossing on the arc.
+        double elev = plan.GenLevel.Elevation;
+        var c1 = GridLocate.FlattenCurve(GridLocate.FindGridsByName(m.Doc, "1")[0].Curve, elev);
+        var c2 = GridLocate.FlattenCurve(GridLocate.FindGridsByName(m.Doc, "R")[0].Curve, elev);
+        c1.Intersect(c2, out IntersectionResultArray results);
+        Assert.Equal(1, results.Size);
+        Assert.True(results[0].XYZPoint.DistanceTo(onArc) < 0.01);
     }
 
     [Fact]

@@ -44,6 +44,33 @@ public class StraightenTests
         Assert.Equal(c.Id, joint.AllRefs.Cast<Connector>().Single().Owner.Id);
     }
 
+    [Fact]
+    public void ACouplingBeyondTheFarSegmentIsDeletedAndTheAnchorReachesTheNextPipe()
+    {
+        // As Offset, but b ends at a coupling (20..20.5) and c starts at its far side.
+        var m = new Model();
+        m.Plan("1F", m.Level("1F", 0), open: true, active: true);
+        var sys = m.SystemType("给水", piping: true);
+        var a = m.Pipe(new XYZ(0, 0, 0), new XYZ(9.5, 0, 0), sys);
+        m.Fitting(BuiltInCategory.OST_PipeFitting, new XYZ(10, 0, 0), new[] { new XYZ(9.5, 0, 0), new XYZ(10, 0, 0.5) });
+        m.Pipe(new XYZ(10, 0, 0.5), new XYZ(10, 0, 2.5), sys);
+        m.Fitting(BuiltInCategory.OST_PipeFitting, new XYZ(10, 0, 3), new[] { new XYZ(10, 0, 2.5), new XYZ(10.5, 0, 3) });
+        m.Pipe(new XYZ(10.5, 0, 3), new XYZ(20, 0, 3), sys);
+        var coupling = m.Fitting(BuiltInCategory.OST_PipeFitting, new XYZ(20.25, 0, 3), new[] { new XYZ(20, 0, 3), new XYZ(20.5, 0, 3) });
+        var c = m.Pipe(new XYZ(20.5, 0, 3), new XYZ(30, 0, 3), sys);
+        m.Ready();
+        m.Pick((a, new XYZ(9, 0, 0)));
+
+        Assert.Equal(Result.Succeeded, m.Run(new Straighten(), out _));
+
+        Assert.Null(m.Doc.GetElement(coupling.Id));
+        Assert.True(End(c, 0).IsAlmostEqualTo(new XYZ(20.5, 0, 0)));
+        // no gap: the anchor reaches c and is joined to it
+        Assert.True(End(a, 1).IsAlmostEqualTo(new XYZ(20.5, 0, 0)));
+        var joint = a.ConnectorManager.Connectors.Cast<Connector>().Single(x => x.Origin.IsAlmostEqualTo(new XYZ(20.5, 0, 0)));
+        Assert.Equal(c.Id, joint.AllRefs.Cast<Connector>().Single().Owner.Id);
+    }
+
     // Each refusal shows its reason and ends Cancelled with the model as it was.
     private static void Refused(Model m, string reason)
     {
