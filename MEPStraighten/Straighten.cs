@@ -28,7 +28,7 @@ namespace MEPStraighten
 
             try
             {
-                // 方案A：用户先点击要拉直的弯头或管段
+                // 用户先点击要拉直的弯头或管段
                 Reference pickRef = uiDoc.Selection.PickObject(ObjectType.Element, "点击翻弯处的弯头或管段（靠近哪个弯头就调直哪一边）");
                 Element startElem = doc.GetElement(pickRef);
                 XYZ clickPt = pickRef.GlobalPoint; // 拾取点
@@ -108,14 +108,14 @@ namespace MEPStraighten
 
         /// <summary>
         /// 分析从一个元素出发的翻弯结构。
-        /// 用户点击管段时，按点击位置向靠近的一侧查找最近的弯头（方案A），
+        /// 用户点击管段时，按点击位置向靠近的一侧查找最近的弯头，
         /// 沿连接链最多查找 15 步。
         /// </summary>
         private StraightenResult Analyze(Element start, XYZ clickPt)
         {
             _diag.Add($"起点: {GetTypeName(start)} 连接件数={GetConnectors(start).Count}");
 
-            // 方案A：如果起点不是弯头，就沿管段向点击的一侧查找
+            // 如果起点不是弯头，就沿管段向点击的一侧查找
             Element startElbow;
             if (IsElbow(start))
             {
