@@ -139,11 +139,11 @@ namespace MEPStraighten
                     return null;
                 }
                 // 垂足距离诊断：拾取点不在管段上就不该继续猜
-                double perpOffset = (clickPt - ep0).DotProduct(segUnit);
-                double foot = (clickPt - ep0 - segUnit * perpOffset).GetLength();
-                _diag.Add($"垂足沿线 s={perpOffset:F3}ft / 管长{segLen:F3}ft，垂距={foot:F3}ft");
+                double alongLine = (clickPt - ep0).DotProduct(segUnit);
+                double perpDist = (clickPt - ep0 - segUnit * alongLine).GetLength();
+                _diag.Add($"垂足沿线 s={alongLine:F3}ft / 管长{segLen:F3}ft，垂距={perpDist:F3}ft");
                 // The limit is in feet, measured perpendicular to the segment's line.
-                if (foot > 10.0)
+                if (perpDist > 10.0)
                 {
                     _userHint = "拾取点离管段过远，判定不可靠。\n请重新点击管段，或直接点击弯头。";
                     _diag.Add("失败: 拾取点垂距超限");
@@ -151,7 +151,7 @@ namespace MEPStraighten
                 }
                 // The projection is clamped to 0..segLen, so a click beyond an end counts as that
                 // end.
-                double param = Math.Max(0, Math.Min(segLen, perpOffset));
+                double param = Math.Max(0, Math.Min(segLen, alongLine));
                 double ratio = param / segLen;
                 // 点击在中点附近(±2%) = 无法判定哪边→报错(不猜默认)
                 if (Math.Abs(ratio - 0.5) <= 0.02)
