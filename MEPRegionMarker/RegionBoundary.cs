@@ -199,12 +199,12 @@ namespace MEPRegionMarker
             }
 
             var result = new List<RegionBoundary>();
-            foreach (var kvp in groups.Values)
+            foreach (var members in groups.Values)
             {
-                if (kvp.Count == 1)
-                    result.Add(regions[kvp[0]]);
+                if (members.Count == 1)
+                    result.Add(regions[members[0]]);
                 else
-                    result.Add(MergeGroup(regions, kvp));
+                    result.Add(MergeGroup(regions, members));
             }
             return result;
         }
