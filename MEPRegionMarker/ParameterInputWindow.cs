@@ -30,11 +30,11 @@ namespace MEPRegionMarker
             var sorted = new List<string>(parameterNames);
             // The first name containing "无关" is moved to the top so it is preselected. If it is
             // absent or already first, the order is unchanged.
-            int idxNoMatch = sorted.FindIndex(n => n.Contains("无关"));
-            if (idxNoMatch > 0)
+            int idxUnrelated = sorted.FindIndex(n => n.Contains("无关"));
+            if (idxUnrelated > 0)
             {
-                string item = sorted[idxNoMatch];
-                sorted.RemoveAt(idxNoMatch);
+                string item = sorted[idxUnrelated];
+                sorted.RemoveAt(idxUnrelated);
                 sorted.Insert(0, item);
             }
             foreach (string param in sorted)
