@@ -198,7 +198,7 @@ namespace MEPStraighten
                 return null;
             }
 
-            Element elbowA = null, outerA = null, outerB = null;
+            Element partnerElbow = null, outerA = null, outerB = null;
             List<Element> middleElements = null;
             int dirIdx = 0;
             foreach (var conn in connList)
@@ -249,23 +249,23 @@ namespace MEPStraighten
                 if (haveBranch) { _diag.Add($"{dirTag}: 中间段存在分支构件，跳过"); continue; }
 
                 _diag.Add($"{dirTag}: 配对成功");
-                elbowA = elbowC;
+                partnerElbow = elbowC;
                 middleElements = midSeg;
                 outerA = anotherFirst;
                 outerB = outerC;
                 // The first direction that passes wins, so connector order decides ties.
                 break;
             }
-            if (elbowA == null)
+            if (partnerElbow == null)
             {
                 _diag.Add("失败: 目标弯头两个方向都配不出翻弯（需：对侧弯头 + 两侧外延直管平行）");
                 return null;
             }
-            _diag.Add($"配对成功: 目标弯头={DescribeElement(startElbow)} 伙伴={DescribeElement(elbowA)} 中间{middleElements.Count}段");
+            _diag.Add($"配对成功: 目标弯头={DescribeElement(startElbow)} 伙伴={DescribeElement(partnerElbow)} 中间{middleElements.Count}段");
             return new StraightenResult
             {
                 ElbowA = startElbow,
-                ElbowB = elbowA,
+                ElbowB = partnerElbow,
                 MiddleElements = middleElements,
                 OuterA = outerA,
                 OuterB = outerB
@@ -282,7 +282,7 @@ namespace MEPStraighten
             // shifted.
             Element anchor = result.OuterA;   // 目标弯头另一侧的外延直管（anchor）
             Element mover = result.OuterB;   // C 侧外延直管
-            Element normalElbow = result.ElbowA;
+            Element targetElbow = result.ElbowA;
             Element farElbow = result.ElbowB;
             bool haveDir = anchor != null && mover != null
                            && IsLineSegment(anchor) && IsLineSegment(mover);
@@ -295,8 +295,8 @@ namespace MEPStraighten
 
             if (haveDir)
             {
-                XYZ anchorNear = GetConnectorPosition(anchor, normalElbow.Id);
-                anchorFixed = GetEndpointAwayFrom(anchor, normalElbow.Id);
+                XYZ anchorNear = GetConnectorPosition(anchor, targetElbow.Id);
+                anchorFixed = GetEndpointAwayFrom(anchor, targetElbow.Id);
                 // dirA points from the fixed outer end toward the target elbow.
                 dirA = (anchorNear - anchorFixed).Normalize();
 
