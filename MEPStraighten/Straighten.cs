@@ -349,8 +349,8 @@ namespace MEPStraighten
             if (farFitting != null && !keepFarFitting) deleteIds.Add(farFitting.Id);
 
             // 记录 anchor 上原有的、不在待删集合里的连接及其位置，延长后再显式接回
-            List<XYZ> removedJoinPositions = new List<XYZ>();
-            List<Element> removedJoinTargets = new List<Element>();
+            List<XYZ> keptJoinPositions = new List<XYZ>();
+            List<Element> keptJoinTargets = new List<Element>();
             if (anchor != null)
             {
                 foreach (Connector anchorConn in GetConnectors(anchor))
@@ -373,10 +373,10 @@ namespace MEPStraighten
                     // Joins to elements in the delete set are not recorded, because those elements
                     // are gone before reconnecting.
                     if (deleteIds.Contains(target.Id)) continue;
-                    removedJoinPositions.Add(position);
-                    removedJoinTargets.Add(target);
+                    keptJoinPositions.Add(position);
+                    keptJoinTargets.Add(target);
                 }
-                _diag.Add($"anchor 原有连接记账: {removedJoinPositions.Count} 处（排除待删构件后）");
+                _diag.Add($"anchor 原有连接记账: {keptJoinPositions.Count} 处（排除待删构件后）");
             }
 
             // 平移规划（删除之前）：对侧网络过大或含固定构件时中止
@@ -513,7 +513,7 @@ namespace MEPStraighten
             }
 
             // 接回：接回对象连到新终点；anchor 原有连接按原位置接回
-            bool hasReconnectTargets = nearestOuterB != null || removedJoinPositions.Count > 0;
+            bool hasReconnectTargets = nearestOuterB != null || keptJoinPositions.Count > 0;
             if (hasGeometry && hasReconnectTargets)
             {
                 // The curve change and the move must be regenerated before connector origins are
@@ -531,8 +531,8 @@ namespace MEPStraighten
                         TryConnectAtJoin(doc, anchor, nearestOuterB, newEnd);
                     // Earlier joins are restored at their recorded positions, because rewriting
                     // the curve can drop them.
-                    for (int i = 0; i < removedJoinPositions.Count; i++)
-                        TryConnectAtJoin(doc, anchor, removedJoinTargets[i], removedJoinPositions[i]);
+                    for (int i = 0; i < keptJoinPositions.Count; i++)
+                        TryConnectAtJoin(doc, anchor, keptJoinTargets[i], keptJoinPositions[i]);
                 }
 
                 try { doc.Regenerate(); _diag.Add("步骤: Regenerate(接回后) 完成"); }
