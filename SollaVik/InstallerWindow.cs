@@ -76,13 +76,13 @@ namespace SollaVik
                 Padding = new Thickness(14,10,14,10)
             };
             var dp = new DockPanel { LastChildFill = false };
-            _cancel = _B("取消", 80, () => Close());
+            _cancel = MakeButton("取消", 80, () => Close());
             DockPanel.SetDock(_cancel, Dock.Right); dp.Children.Add(_cancel);
-            _next = _B("下一步 >", 100, () => ShowStep2(), true);
+            _next = MakeButton("下一步 >", 100, () => ShowStep2(), true);
             DockPanel.SetDock(_next, Dock.Right); _next.Margin = new Thickness(0,0,8,0); dp.Children.Add(_next);
-            _back = _B("< 上一步", 100, () => ShowStep1());
+            _back = MakeButton("< 上一步", 100, () => ShowStep1());
             DockPanel.SetDock(_back, Dock.Right); _back.Margin = new Thickness(0,0,8,0); _back.Visibility=Visibility.Collapsed; dp.Children.Add(_back);
-            _act = _B("安装", 100, () => Start(), true);
+            _act = MakeButton("安装", 100, () => Start(), true);
             DockPanel.SetDock(_act, Dock.Right); _act.Margin = new Thickness(0,0,8,0); _act.Background = new SolidColorBrush(Color.FromRgb(91,110,239)); _act.Foreground=Brushes.White; _act.Visibility=Visibility.Collapsed; dp.Children.Add(_act);
             bb.Child = dp;
             Grid.SetRow(bb, 2);
@@ -94,7 +94,7 @@ namespace SollaVik
             if (ru) _main.Children.Insert(1, new TextBlock { Text="⚠ 检测到 Revit 正在运行。\n可以继续安装：正在运行的 Revit 不受影响，新打开的 Revit 将使用新版本。", FontSize=12, Foreground=new SolidColorBrush(Color.FromRgb(184,134,0)), FontWeight=FontWeights.Bold, Margin=new Thickness(0,0,0,8), TextWrapping=TextWrapping.Wrap });
         }
 
-        private Button _B(string t, int w, Action a, bool bold=false)
+        private Button MakeButton(string t, int w, Action a, bool bold=false)
         {
             var b = new Button{ Content=t, Width=w, Height=30, FontSize=12};
             if (bold) b.FontWeight=FontWeights.Bold;
