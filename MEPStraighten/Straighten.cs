@@ -162,7 +162,7 @@ namespace MEPStraighten
                 }
                 // The nearer end decides which way to search.
                 XYZ targetPt = ratio < 0.5 ? ep0 : ep1;
-                var clickConn = (Connector)null;
+                Connector clickConn = null;
                 double minDist = double.MaxValue;
                 foreach (Connector c in GetConnectors(start))
                 {
@@ -940,7 +940,7 @@ namespace MEPStraighten
         {
             var loc = line.Location as LocationCurve;
             var crv = loc?.Curve;
-            return (double)(crv?.Length ?? 0);
+            return crv?.Length ?? 0;
         }
 
         /// <summary>
