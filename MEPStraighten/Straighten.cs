@@ -1191,7 +1191,7 @@ namespace MEPStraighten
                 {
                     break; // 刚好遇到弯头了，正是我们要的目标
                 }
-                // At a junction, the first unvisited reference is taken.
+                // At a junction, the first reference other than the element it came from is taken.
                 Element next = GetNextInChain(cur, from);
                 if (next == null) break;
                 from = cur.Id;
