@@ -112,14 +112,14 @@ namespace GridIntersectionPlugin
 
         public static List<Grid> FindGridsByName(Document doc, string name)
         {
-            List<Grid> collector = new FilteredElementCollector(doc)
+            List<Grid> allGrids = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Grids)
                 .WhereElementIsNotElementType()
                 .Cast<Grid>()
                 .ToList();
 
             // Every case-insensitive match is returned; no match gives an empty list.
-            return collector
+            return allGrids
                 .Where(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase))
                 .ToList();
         }
