@@ -23,7 +23,6 @@ namespace DuctSectionConverter
         {
             var uiApp = commandData.Application;
             var uidoc = uiApp.ActiveUIDocument;
-            var doc = uidoc.Document;
 
             // 已有窗口 → 仅重新锚定到视图区域，不重新选风管、不触碰 ExternalEvent。
             var existing = MainWindow.Instance;
