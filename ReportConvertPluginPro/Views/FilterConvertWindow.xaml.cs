@@ -477,8 +477,8 @@ namespace ReportConvertPluginPro.Views
                     // end also covers files that later fail or produce no output.
                     allCollisionRecords.AddRange(original);
 
-                    bool isAColumn = WorkAreaEvaluator.IsColumnHost(original, isColumnA: true);
-                    bool isBColumn = WorkAreaEvaluator.IsColumnHost(original, isColumnA: false);
+                    bool isAHost = WorkAreaEvaluator.IsColumnHost(original, isColumnA: true);
+                    bool isBHost = WorkAreaEvaluator.IsColumnHost(original, isColumnA: false);
 
                     Document linkDocA = null, linkDocB = null;
                     Autodesk.Revit.DB.Transform linkTransA = null, linkTransB = null;
@@ -487,9 +487,9 @@ namespace ReportConvertPluginPro.Views
                     // so each file is treated as referencing one model per side.
                     string firstModelA = original.FirstOrDefault(r => r != null && !string.IsNullOrEmpty(r.ModelA))?.ModelA;
                     string firstModelB = original.FirstOrDefault(r => r != null && !string.IsNullOrEmpty(r.ModelB))?.ModelB;
-                    if (!isAColumn)
+                    if (!isAHost)
                         WorkAreaEvaluator.TryGetLinkDoc(_doc, firstModelA, out linkDocA, out linkTransA);
-                    if (!isBColumn)
+                    if (!isBHost)
                         WorkAreaEvaluator.TryGetLinkDoc(_doc, firstModelB, out linkDocB, out linkTransB);
 
                     // 2. 收集碰撞记录里的所有唯一元素 ID
@@ -504,14 +504,14 @@ namespace ReportConvertPluginPro.Views
                     }
 
                     // 3. 批量评估（A、B 两端分别评估）
-                    System.Collections.Generic.HashSet<int> inWorkAreaA, inWorkAreaB;
+                    System.Collections.Generic.HashSet<int> notFoundA, notFoundB;
                     System.Collections.Generic.HashSet<int> columnGoodIdsA, columnGoodIdsB;
                     try
                     {
                         // A column-host side is always evaluated with a null link document and
                         // transform, even if a link was found for it.
-                        columnGoodIdsA = workAreaEval.EvaluateColumnIds(idsA, isAColumn ? null : linkDocA, isAColumn ? null : linkTransA, out inWorkAreaA);
-                        columnGoodIdsB = workAreaEval.EvaluateColumnIds(idsB, isBColumn ? null : linkDocB, isBColumn ? null : linkTransB, out inWorkAreaB);
+                        columnGoodIdsA = workAreaEval.EvaluateColumnIds(idsA, isAHost ? null : linkDocA, isAHost ? null : linkTransA, out notFoundA);
+                        columnGoodIdsB = workAreaEval.EvaluateColumnIds(idsB, isBHost ? null : linkDocB, isBHost ? null : linkTransB, out notFoundB);
                     }
                     catch (Exception ex)
                     {
@@ -536,7 +536,7 @@ namespace ReportConvertPluginPro.Views
                         continue;
                     }
 
-                    totalNotFound += Math.Max(inWorkAreaA.Count + inWorkAreaB.Count, notFound);
+                    totalNotFound += Math.Max(notFoundA.Count + notFoundB.Count, notFound);
 
                     // 4. 执行过滤
                     // 4-1: 任一端通过工作区域判定则保留；否则两端均在区域内的记为异常
@@ -546,8 +546,8 @@ namespace ReportConvertPluginPro.Views
                     {
                         bool aHit = rec != null && rec.ElementIdA.HasValue && columnGoodIdsA.Contains(rec.ElementIdA.Value);
                         bool bHit = rec != null && rec.ElementIdB.HasValue && columnGoodIdsB.Contains(rec.ElementIdB.Value);
-                        bool aInBody = rec != null && rec.ElementIdA.HasValue && inWorkAreaA.Contains(rec.ElementIdA.Value);
-                        bool bInBody = rec != null && rec.ElementIdB.HasValue && inWorkAreaB.Contains(rec.ElementIdB.Value);
+                        bool aMissing = rec != null && rec.ElementIdA.HasValue && notFoundA.Contains(rec.ElementIdA.Value);
+                        bool bMissing = rec != null && rec.ElementIdB.HasValue && notFoundB.Contains(rec.ElementIdB.Value);
 
                         // A record is kept when either end passes the column check. If neither
                         // passes but both ends are inside the work area, it goes to the abnormal
@@ -555,7 +555,7 @@ namespace ReportConvertPluginPro.Views
                         // counted nowhere.
                         if (aHit || bHit)
                             afterWa.Add(rec);
-                        else if (aInBody && bInBody)
+                        else if (aMissing && bMissing)
                             abnormalRecords.Add(rec);  // 未通过判定但两端均在区域内 → 异常（不进主列表）
                     }
                     int afterWaCount = afterWa.Count;
@@ -635,7 +635,7 @@ namespace ReportConvertPluginPro.Views
                             originalCount,
                             afterWaCount,
                             finalRecords.Count,
-                            Math.Max(inWorkAreaA.Count + inWorkAreaB.Count, notFound));
+                            Math.Max(notFoundA.Count + notFoundB.Count, notFound));
                     }
                     catch (Exception ex)
                     {
