@@ -394,7 +394,7 @@ namespace ReportConvertPluginPro.Services
         }
 
         /// <summary>
-        /// 评估 B 列柱构件是否在工作范围内。
+        /// 评估报告中一列（A 列或 B 列）构件是否在工作范围内。
         /// 1. 从链接模型（若有）或本模型获取构件
         /// 2. 应用链接变换矩阵到构件边界
         /// 3. AABB + 多边形交叉检测

@@ -539,7 +539,7 @@ namespace ReportConvertPluginPro.Views
                     totalNotFound += Math.Max(notFoundA.Count + notFoundB.Count, notFound);
 
                     // 4. 执行过滤
-                    // 4-1: 任一端通过工作区域判定则保留；否则两端均在区域内的记为异常
+                    // 4-1: 任一端通过工作区域判定则保留；否则两端均未找到的记为异常
                     var afterWa = new System.Collections.Generic.List<CollisionRecord>();
                     var abnormalRecords = new System.Collections.Generic.List<CollisionRecord>();
                     foreach (var rec in original)
@@ -550,13 +550,13 @@ namespace ReportConvertPluginPro.Views
                         bool bMissing = rec != null && rec.ElementIdB.HasValue && notFoundB.Contains(rec.ElementIdB.Value);
 
                         // A record is kept when either end passes the column check. If neither
-                        // passes but both ends are inside the work area, it goes to the abnormal
-                        // list instead. All other records, including null ones, are dropped and
+                        // passes and both ends are missing from their document, it goes to the
+                        // abnormal list instead. All other records, including null ones, are dropped and
                         // counted nowhere.
                         if (aHit || bHit)
                             afterWa.Add(rec);
                         else if (aMissing && bMissing)
-                            abnormalRecords.Add(rec);  // 未通过判定但两端均在区域内 → 异常（不进主列表）
+                            abnormalRecords.Add(rec);  // 未通过判定且两端均未找到 → 异常（不进主列表）
                     }
                     int afterWaCount = afterWa.Count;
                     var finalRecords = new System.Collections.Generic.List<CollisionRecord>();
