@@ -16,7 +16,7 @@ namespace ReportConvertPluginPro.Services
         public int OriginalCount { get; set; }
         public int AfterWorkArea { get; set; }
         public int AfterExclusion { get; set; }
-        public int NotFoundIds { get; set; }
+        public int NotFoundCount { get; set; }
         public bool Success { get; set; }
         public string Error { get; set; }
     }

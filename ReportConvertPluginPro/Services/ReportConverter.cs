@@ -438,13 +438,13 @@ init();
             int originalCount,
             int afterWorkAreaCount,
             int afterExclusionCount,
-            int notFoundIds)
+            int notFoundCount)
         {
             // Plain mode always reports -1 for the work-area count, whatever was passed.
             int wa = mode == ConvertMode.Plain ? -1 : afterWorkAreaCount;
             var result = GenerateInternal(filePath, filteredRecords, mode,
                 originalCount, wa, afterExclusionCount == -1 ? -1 : afterExclusionCount);
-            if (result.Success) result.NotFoundIds = notFoundIds;
+            if (result.Success) result.NotFoundCount = notFoundCount;
             return result;
         }
 
@@ -549,7 +549,7 @@ init();
                     OriginalCount = originalCount,
                     AfterWorkArea = afterWorkArea,
                     AfterExclusion = afterExclusion,
-                    NotFoundIds = 0,
+                    NotFoundCount = 0,
                     Success = true,
                 };
             }
