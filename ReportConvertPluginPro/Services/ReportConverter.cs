@@ -443,7 +443,7 @@ init();
             // Plain mode always reports -1 for the work-area count, whatever was passed.
             int wa = mode == ConvertMode.Plain ? -1 : afterWorkAreaCount;
             var result = GenerateInternal(filePath, filteredRecords, mode,
-                originalCount, wa, afterExclusionCount == -1 ? -1 : afterExclusionCount);
+                originalCount, wa, afterExclusionCount);
             if (result.Success) result.NotFoundCount = notFoundCount;
             return result;
         }
