@@ -95,7 +95,7 @@ namespace Arbitrary3D
             _uiApp = uiApp;
             _handler = new SectionBoxHandler();
             // Revit's main window becomes the owner, so this window stays above Revit.
-            var hwnd = new WindowInteropHelper(this) { Owner = uiApp.MainWindowHandle };
+            new WindowInteropHelper(this) { Owner = uiApp.MainWindowHandle };
             RECT rect;
             if (GetWindowRect(uiApp.MainWindowHandle, out rect))
             {

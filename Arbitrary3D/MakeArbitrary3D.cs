@@ -336,8 +336,7 @@ namespace Arbitrary3D
                 uidoc.ActiveView = view3d;
                 uidoc.RefreshActiveView();
 
-                string vName = view3d.Name;
-                string result = "视图「" + vName + "」" +
+                string result = "视图「" + view3d.Name + "」" +
                     "| 斜边 " + ( hyp * 304.8 ).ToString( "F0" ) + "mm" +
                     " | 宽 " + Math.Abs( widthSigned ).ToString( "F0" ) + "mm";
                 this.Callback( result );
