@@ -20,7 +20,7 @@ namespace SollaVik
     {
         public const string Ver = "3.12.2";
 
-        private TextBlock _pt, _dt;
+        private TextBlock _statusText, _resultText;
         private ProgressBar _pb;
         private Button _next, _back, _act, _cancel;
         private StackPanel _main;
@@ -273,14 +273,14 @@ namespace SollaVik
 
             _main.Children.Clear();
             _main.Children.Add(new TextBlock { Text = _uninstall?"正在卸载...":"正在安装...", FontSize=16, FontWeight=FontWeights.Bold, Foreground=new SolidColorBrush(Color.FromRgb(0,102,192)), Margin=new Thickness(0,8,0,12) });
-            _pt = new TextBlock { Text="准备...", FontSize=12, Foreground=new SolidColorBrush(Color.FromRgb(68,68,68)), Margin=new Thickness(0,0,0,8) };
-            _main.Children.Add(_pt);
+            _statusText = new TextBlock { Text="准备...", FontSize=12, Foreground=new SolidColorBrush(Color.FromRgb(68,68,68)), Margin=new Thickness(0,0,0,8) };
+            _main.Children.Add(_statusText);
             // There are three operations per version, so the progress bar maximum is the version
             // count times 3.
             _pb = new ProgressBar { Height=18, Minimum=0, Maximum=sel.Count*3, Margin=new Thickness(0,0,0,8) };
             _main.Children.Add(_pb);
-            _dt = new TextBlock { FontSize=12, Margin=new Thickness(0,8,0,0), Visibility=Visibility.Collapsed };
-            _main.Children.Add(_dt);
+            _resultText = new TextBlock { FontSize=12, Margin=new Thickness(0,8,0,0), Visibility=Visibility.Collapsed };
+            _main.Children.Add(_resultText);
             // All buttons stay hidden until the run finishes or fails. Then Cancel comes back
             // labelled Close.
             _next.Visibility=_back.Visibility=_act.Visibility=_cancel.Visibility=Visibility.Collapsed;
@@ -302,9 +302,9 @@ namespace SollaVik
                     // the timer before this point.
                     bool deleteData = _uninstall && _delUserData;
                     bool deleted = deleteData && DeleteUserData();
-                    _dt.Text = _uninstall?(deleteData?(deleted?"✅ 卸载完成！用户数据已删除。":"✅ 卸载完成！部分用户数据未能删除。"):"✅ 卸载完成！"):"✅ 安装完成！新打开的 Revit 将使用新版本。";
-                    _dt.Foreground = new SolidColorBrush(Color.FromRgb(16,124,16));
-                    _dt.Visibility=Visibility.Visible;
+                    _resultText.Text = _uninstall?(deleteData?(deleted?"✅ 卸载完成！用户数据已删除。":"✅ 卸载完成！部分用户数据未能删除。"):"✅ 卸载完成！"):"✅ 安装完成！新打开的 Revit 将使用新版本。";
+                    _resultText.Foreground = new SolidColorBrush(Color.FromRgb(16,124,16));
+                    _resultText.Visibility=Visibility.Visible;
                     _cancel.Content="关闭"; _cancel.Visibility=Visibility.Visible;
                     return;
                 }
@@ -319,7 +319,7 @@ namespace SollaVik
                 {
                     if (op==0)
                     {
-                        _pt.Text="Revit "+v+"：复制文件...";
+                        _statusText.Text="Revit "+v+"：复制文件...";
                         // On uninstall, all removal happens here. Operations 1 and 2 only update
                         // the status text.
                         if (_uninstall)
@@ -339,7 +339,7 @@ namespace SollaVik
                     }
                     else if (op==1)
                     {
-                        _pt.Text="Revit "+v+"：写入 addin...";
+                        _statusText.Text="Revit "+v+"：写入 addin...";
                         // The Assembly element gets the exact path CopyMainDll returned, which may
                         // be a fallback name.
                         if (!_uninstall) File.WriteAllText(Path.Combine(ad,"MeldeRex.addin"),
@@ -347,7 +347,7 @@ namespace SollaVik
                     }
                     else
                     {
-                        _pt.Text="Revit "+v+"：复制资源...";
+                        _statusText.Text="Revit "+v+"：复制资源...";
                         if (!_uninstall)
                         {
                             string r = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MeldeRex");
@@ -366,8 +366,8 @@ namespace SollaVik
                     string errMsg = ex.Message;
                     // Messages are cut to 100 characters plus "..." to fit the status line.
                     if (errMsg.Length>100) errMsg=errMsg.Substring(0,100)+"...";
-                    _dt.Text="❌ Revit "+v+"："+errMsg;
-                    _dt.Foreground=Brushes.Red; _dt.Visibility=Visibility.Visible;
+                    _resultText.Text="❌ Revit "+v+"："+errMsg;
+                    _resultText.Foreground=Brushes.Red; _resultText.Visibility=Visibility.Visible;
                     _cancel.Content="关闭"; _cancel.Visibility=Visibility.Visible;
                     t.Stop();
                     return;
@@ -408,7 +408,7 @@ namespace SollaVik
                 // Removing the old DLL is best effort. It may still be in use.
                 try { File.Delete(target); } catch { }
                 // The next tick overwrites this text after about 50 ms.
-                _pt.Text="Revit "+v+"：原文件被占用，已改用新文件名安装（"+Path.GetFileName(fallback)+"）";
+                _statusText.Text="Revit "+v+"：原文件被占用，已改用新文件名安装（"+Path.GetFileName(fallback)+"）";
                 return fallback;
             }
         }
