@@ -267,7 +267,7 @@ namespace GridIntersectionPlugin.Windows
             // Converts physical pixels to panel units. Example: both DPIs 144 give 1 × 96/144 ≈
             // 0.667, so a view left edge at 1440 px becomes Left 960.
             double scale = (_revitMonDpi / _sysDpi) * (96.0 / _sysDpi);
-            double area = _viewL * scale;
+            double tx = _viewL * scale;
             double ty = _viewT * scale;
             // ActualWidth is 0 before the first layout pass, so the XAML width, or 280, is used
             // instead.
@@ -275,20 +275,20 @@ namespace GridIntersectionPlugin.Windows
             if (actualW <= 0) actualW = 280;
 
             // 检查浮窗是否会覆盖 Revit 主窗口（如属性面板）
-            double revitLeft = area;
+            double revitLeft = tx;
             RECT rect;
             if (GetWindowRect(_uiApp.MainWindowHandle, out rect))
                 revitLeft = rect.Left * scale;
 
             // 绘图区左侧空间够 → 放在绘图区左侧；否则贴绘图区左上角
-            if (area - revitLeft >= actualW + 4)
+            if (tx - revitLeft >= actualW + 4)
             {
-                Left = area - actualW;  // 右边缘贴紧绘图区
+                Left = tx - actualW;  // 右边缘贴紧绘图区
                 Top = ty;
             }
             else
             {
-                Left = area;
+                Left = tx;
                 Top = ty;
             }
         }
@@ -317,9 +317,9 @@ namespace GridIntersectionPlugin.Windows
                 pts.Add(new POINT { x = (int)(((wrect.Left + wrect.Right) / 2) * _sysScale), y = (int)(((wrect.Top + wrect.Bottom) / 2) * _sysScale) });
             }
 
-            RECT myRect;
-            if (GetWindowRect(revit, out myRect))
-                pts.Add(new POINT { x = (myRect.Left + myRect.Right) / 2, y = (myRect.Top + myRect.Bottom) / 2 });
+            RECT revitRect;
+            if (GetWindowRect(revit, out revitRect))
+                pts.Add(new POINT { x = (revitRect.Left + revitRect.Right) / 2, y = (revitRect.Top + revitRect.Bottom) / 2 });
 
             foreach (var pt in pts)
             {
@@ -451,10 +451,10 @@ namespace GridIntersectionPlugin.Windows
                 }
             }
 
-            RECT or2;
-            if (_overlayHwnd != IntPtr.Zero && GetWindowRect(_overlayHwnd, out or2))
+            RECT overlayRect;
+            if (_overlayHwnd != IntPtr.Zero && GetWindowRect(_overlayHwnd, out overlayRect))
                 sb.Append(string.Format(" | 覆盖层实际: ({0},{1}) {2}x{3}",
-                    or2.Left, or2.Top, or2.Right - or2.Left, or2.Bottom - or2.Top));
+                    overlayRect.Left, overlayRect.Top, overlayRect.Right - overlayRect.Left, overlayRect.Bottom - overlayRect.Top));
             TxtDiagnostics.Text = sb.ToString();
         }
 
@@ -698,10 +698,10 @@ namespace GridIntersectionPlugin.Windows
             if (activeView is ViewPlan plan && plan.GenLevel != null)
                 viewElev = plan.GenLevel.Elevation;
 
-            var line1 = GridLocate.FlattenCurve(grid1.Curve, viewElev);
-            var line2 = GridLocate.FlattenCurve(grid2.Curve, viewElev);
+            var curve1 = GridLocate.FlattenCurve(grid1.Curve, viewElev);
+            var curve2 = GridLocate.FlattenCurve(grid2.Curve, viewElev);
 
-            line1.Intersect(line2, out IntersectionResultArray results);
+            curve1.Intersect(curve2, out IntersectionResultArray results);
             if (results == null || results.Size == 0) { ShowLocateError("两轴网平行或不在同一平面，无交点"); return false; }
 
             // Only the first intersection is used.
