@@ -46,9 +46,9 @@ namespace ID生三维
                 }
                 else
                 {
-                    int _;
-                    int.TryParse(token.Trim(), out _);
-                    if (_ > 0) invalidIds.Add(_);
+                    int parsedId;
+                    int.TryParse(token.Trim(), out parsedId);
+                    if (parsedId > 0) invalidIds.Add(parsedId);
                 }
             }
 
