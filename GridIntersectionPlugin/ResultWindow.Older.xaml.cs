@@ -293,7 +293,7 @@ namespace GridIntersectionPlugin
             // 尝试嗅探原生连字符拆分（例如 "A-1" 或 "1-P"）
             if (tokens.Length < 2)
             {
-                bool spliced = false;
+                bool found = false;
                 // 模糊匹配寻找轴名：从第一个字符开始截取，如果能匹配报完整的轴则拆分
                 for (int i = 1; i < input.Length; i++)
                 {
@@ -308,14 +308,14 @@ namespace GridIntersectionPlugin
                         if (g1Found.Count > 0 && g2Found.Count > 0)
                         {
                             tokens = new[] { left, right };
-                            spliced = true;
+                            found = true;
                             break;
                         }
                     }
                 }
                 
                 // 如果还是不行，可能连字符组合里有超出截取的情况，使用普通拆分作为降级
-                if (!spliced)
+                if (!found)
                 {
                     tokens = System.Text.RegularExpressions.Regex
                         .Split(input, @"\-+")
