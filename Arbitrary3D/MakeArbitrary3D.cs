@@ -207,8 +207,8 @@ namespace Arbitrary3D
                 // missing, the plan's level elevation is used, and then 0.
                 double viewZ = uiView?.GetZoomCorners()?.FirstOrDefault()?.Z
                                ?? activeLevel?.Elevation ?? 0;
-                Logger.Log( "标高: name=\"" + (activeLevel?.Name ?? null) +
-                    "\" GenLevel=" + (activeLevel?.Elevation ?? null)?.ToString( "F4" ) + "ft" +
+                Logger.Log( "标高: name=\"" + activeLevel?.Name +
+                    "\" GenLevel=" + activeLevel?.Elevation.ToString( "F4" ) + "ft" +
                     " 视图实际Z=" + viewZ.ToString( "F4" ) + "ft = " + ( viewZ * 304.8 ).ToString( "F1" ) + "mm" );
                 Logger.Log( "用户输入: TopMm=" + this.Request.TopMm + " BottomMm=" + this.Request.BottomMm );
 
