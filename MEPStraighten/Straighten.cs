@@ -428,7 +428,7 @@ namespace MEPStraighten
             })));
 
             // 删除前先收集待删构件上的隔热层，单独删除
-            HashSet<ElementId> insultationIds = new HashSet<ElementId>();
+            HashSet<ElementId> insulationIds = new HashSet<ElementId>();
             foreach (ElementId eid in ids)
             {
                 Element te = doc.GetElement(eid);
@@ -438,18 +438,18 @@ namespace MEPStraighten
                     foreach (Connector ar in tc.AllRefs)
                     {
                         if (ar.Owner != null && IsInsulation(ar.Owner) && !keepSet.Contains(ar.Owner.Id))
-                            insultationIds.Add(ar.Owner.Id);
+                            insulationIds.Add(ar.Owner.Id);
                     }
                 }
             }
-            _diag.Add($"删除阶段: 主体{ids.Count}项 + 隔热层{insultationIds.Count}项");
+            _diag.Add($"删除阶段: 主体{ids.Count}项 + 隔热层{insulationIds.Count}项");
 
-            int insultationDeleted = 0;
-            foreach (ElementId insId in insultationIds)
+            int insulationDeleted = 0;
+            foreach (ElementId insId in insulationIds)
             {
                 if (doc.GetElement(insId) == null) continue;
                 doc.Delete(insId);
-                insultationDeleted++;
+                insulationDeleted++;
             }
 
             var deleteList = new List<ElementId>();
@@ -458,7 +458,7 @@ namespace MEPStraighten
             foreach (ElementId did in ids)
                 if (doc.GetElement(did) != null) deleteList.Add(did);
             doc.Delete(deleteList);
-            _diag.Add($"删除完成: 隔热层{insultationDeleted}项 + 主体{deleteList.Count}项");
+            _diag.Add($"删除完成: 隔热层{insulationDeleted}项 + 主体{deleteList.Count}项");
 
             // 平移对侧网络
             if (doShift && shiftIds != null)
