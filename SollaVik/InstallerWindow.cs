@@ -46,7 +46,7 @@ namespace SollaVik
                     .Where(n => int.TryParse(n, out int yr) && int.Parse(n) >= 2020)
                     .OrderBy(n => n).ToList();
 
-            bool ru = Process.GetProcessesByName("Revit").Length > 0;
+            bool revitRunning = Process.GetProcessesByName("Revit").Length > 0;
 
             var g = new Grid { Background = Brushes.White };
             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -91,7 +91,7 @@ namespace SollaVik
             ShowStep1();
             // This must run after ShowStep1. Index 1 puts the warning right below the welcome row.
             // Returning to step 1 rebuilds the panel without it.
-            if (ru) _main.Children.Insert(1, new TextBlock { Text="⚠ 检测到 Revit 正在运行。\n可以继续安装：正在运行的 Revit 不受影响，新打开的 Revit 将使用新版本。", FontSize=12, Foreground=new SolidColorBrush(Color.FromRgb(184,134,0)), FontWeight=FontWeights.Bold, Margin=new Thickness(0,0,0,8), TextWrapping=TextWrapping.Wrap });
+            if (revitRunning) _main.Children.Insert(1, new TextBlock { Text="⚠ 检测到 Revit 正在运行。\n可以继续安装：正在运行的 Revit 不受影响，新打开的 Revit 将使用新版本。", FontSize=12, Foreground=new SolidColorBrush(Color.FromRgb(184,134,0)), FontWeight=FontWeights.Bold, Margin=new Thickness(0,0,0,8), TextWrapping=TextWrapping.Wrap });
         }
 
         private Button MakeButton(string t, int w, Action a, bool bold=false)
