@@ -256,7 +256,8 @@ namespace ID生三维
             }
             else if (_viewCombo.Items.Count > 0)
             {
-                // With no 3D views, nothing is selected and a view must be created first.
+                // Any other active view selects the first 3D view. With no 3D views, nothing is
+                // selected and a view must be created first.
                 _viewCombo.SelectedIndex = 0;
             }
         }
