@@ -207,9 +207,7 @@ namespace ReportConvertPluginPro.Services
                     return ev;
                 }
                 // Only X and Y of the view box are kept; Z is not passed to the box.
-                double minX = bb.Min.X, minY = bb.Min.Y;
-                double maxX = bb.Max.X, maxY = bb.Max.Y;
-                ev._aabb = new AreaBox(minX, minY, maxX, maxY, 0, 0, false);
+                ev._aabb = new AreaBox(bb.Min.X, bb.Min.Y, bb.Max.X, bb.Max.Y, 0, 0, false);
             }
             catch
             {
@@ -303,9 +301,8 @@ namespace ReportConvertPluginPro.Services
                 {
                     // When bounds cannot be read, the element gets an infinite box, which passes
                     // the box test and goes to the polygon checks.
-                    double minD = double.MinValue, maxD = double.MaxValue;
-                    elemMinX = elemMinY = elemMinZ = minD;
-                    elemMaxX = elemMaxY = elemMaxZ = maxD;
+                    elemMinX = elemMinY = elemMinZ = double.MinValue;
+                    elemMaxX = elemMaxY = elemMaxZ = double.MaxValue;
                 }
 
                 try
@@ -364,9 +361,8 @@ namespace ReportConvertPluginPro.Services
                 }
                 catch
                 {
-                    double minD = double.MinValue, maxD = double.MaxValue;
-                    elemMinX = elemMinY = elemMinZ = minD;
-                    elemMaxX = elemMaxY = elemMaxZ = maxD;
+                    elemMinX = elemMinY = elemMinZ = double.MinValue;
+                    elemMaxX = elemMaxY = elemMaxZ = double.MaxValue;
                 }
 
                 try
@@ -425,9 +421,8 @@ namespace ReportConvertPluginPro.Services
                 }
                 catch
                 {
-                    double minD = double.MinValue, maxD = double.MaxValue;
-                    elemMinX = elemMinY = elemMinZ = minD;
-                    elemMaxX = elemMaxY = elemMaxZ = maxD;
+                    elemMinX = elemMinY = elemMinZ = double.MinValue;
+                    elemMaxX = elemMaxY = elemMaxZ = double.MaxValue;
                 }
 
                 // 应用链接变换矩阵到构件边界
