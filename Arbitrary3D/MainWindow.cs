@@ -108,7 +108,6 @@ namespace Arbitrary3D
                 Top = 0;
             }
             Loaded += OnLoaded;
-            Closing += Window_Closing;
             Instance = this;
         }
 
