@@ -43,7 +43,7 @@ namespace SollaVik
             if (Directory.Exists(bp))
                 _versions = Directory.GetDirectories(bp)
                     .Select(Path.GetFileName)
-                    .Where(n => int.TryParse(n, out int yr) && int.Parse(n) >= 2020)
+                    .Where(n => int.TryParse(n, out int yr) && yr >= 2020)
                     .OrderBy(n => n).ToList();
 
             bool revitRunning = Process.GetProcessesByName("Revit").Length > 0;
