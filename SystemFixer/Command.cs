@@ -118,11 +118,11 @@ namespace SystemFixer
                 // 需要全局选系统：存在未指定系统的网络
                 if (unresolved.Count > 0)
                 {
-                    // #4: 有风管/有水管判断
+                    // 有风管/有水管判断
                     bool hasDuct = selected.Any(e => e is Duct);
                     bool hasPipe = selected.Any(e => e is Pipe);
 
-                    // #5: 按类别读系统（不按类别名）
+                    // 按类别读系统（不按类别名）
                     var systems = CollectAllSystems(doc, hasDuct, hasPipe);
                     if (systems.Count == 0)
                     {
@@ -130,7 +130,7 @@ namespace SystemFixer
                         return Result.Cancelled;
                     }
 
-                    // #7: 最近使用置顶
+                    // 最近使用置顶
                     var recent = SfRecentSystems.Load();
 
                     string intro = $"框选 {initial.Count} 根 -> 沿连接涉及 {selected.Count} 根灰管\n"
@@ -165,7 +165,7 @@ namespace SystemFixer
                         // instance.
                         var refType = refSys == null ? null : doc.GetElement(refSys.GetTypeId()) as ElementType;
 
-                        // #4: 参照管线必须与灰管同类
+                        // 参照管线必须与灰管同类
                         var kindCats = new List<ElementId>();
                         if (hasDuct)
                         {
@@ -373,7 +373,7 @@ namespace SystemFixer
                 resultMsg.AppendLine();
                 resultMsg.AppendLine("点击左下角「导出详细日志」可保存完整明细");
 
-                // #11: 结果对话框带版本
+                // 结果对话框带版本
                 var td3 = new TaskDialog("系统修复 - 结果")
                 {
                     MainInstruction = "系统修复完成" + "  【" + SfVersion.Display + "】",
