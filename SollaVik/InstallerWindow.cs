@@ -182,12 +182,12 @@ namespace SollaVik
             dcb.Checked += (_,__) => _delUserData=true;
             dcb.Unchecked += (_,__) => _delUserData=false;
 
-            var cb2 = new CheckBox { Content="卸载", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(8,12,0,0) };
-            cb2.Checked += (_,__) => { _uninstall=true; _act.Content="卸载"; _act.Background=new SolidColorBrush(Color.FromRgb(192,64,64)); dcb.IsEnabled=true; };
-            cb2.Unchecked += (_,__) => { _uninstall=false; _act.Content="安装"; _act.Background=new SolidColorBrush(Color.FromRgb(91,110,239)); dcb.IsEnabled=false; dcb.IsChecked=false; };
+            var uninstallCb = new CheckBox { Content="卸载", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(8,12,0,0) };
+            uninstallCb.Checked += (_,__) => { _uninstall=true; _act.Content="卸载"; _act.Background=new SolidColorBrush(Color.FromRgb(192,64,64)); dcb.IsEnabled=true; };
+            uninstallCb.Unchecked += (_,__) => { _uninstall=false; _act.Content="安装"; _act.Background=new SolidColorBrush(Color.FromRgb(91,110,239)); dcb.IsEnabled=false; dcb.IsChecked=false; };
             // The boxes are new on every visit: they take the choice made on an earlier visit.
-            cb2.IsChecked = _uninstall; dcb.IsChecked = _delUserData;
-            _main.Children.Add(cb2);
+            uninstallCb.IsChecked = _uninstall; dcb.IsChecked = _delUserData;
+            _main.Children.Add(uninstallCb);
             _main.Children.Add(dcb);
 
             var btnAll = new Button { Content="全部卸载", FontSize=11, Height=28, Width=90, Foreground=new SolidColorBrush(Color.FromRgb(192,64,64)), Margin=new Thickness(0,12,0,0), HorizontalAlignment=HorizontalAlignment.Left };
