@@ -295,7 +295,7 @@ namespace ReportConvertPluginPro.Services
                 try
                 {
                     var bounds = ContainmentChecker.GetApproxBounds(elem);
-                    elemMinX = bounds.Item1; elemMinY = bounds.Item2; elemMaxX = bounds.Item3; elemMaxY = bounds.Item4; elemMinZ = bounds.Item5; elemMaxZ = bounds.Item6;
+                    elemMinX = bounds.minX; elemMinY = bounds.minY; elemMaxX = bounds.maxX; elemMaxY = bounds.maxY; elemMinZ = bounds.minZ; elemMaxZ = bounds.maxZ;
                 }
                 catch
                 {
@@ -357,7 +357,7 @@ namespace ReportConvertPluginPro.Services
                 try
                 {
                     var bounds = ContainmentChecker.GetApproxBounds(elem);
-                    elemMinX = bounds.Item1; elemMinY = bounds.Item2; elemMaxX = bounds.Item3; elemMaxY = bounds.Item4; elemMinZ = bounds.Item5; elemMaxZ = bounds.Item6;
+                    elemMinX = bounds.minX; elemMinY = bounds.minY; elemMaxX = bounds.maxX; elemMaxY = bounds.maxY; elemMinZ = bounds.minZ; elemMaxZ = bounds.maxZ;
                 }
                 catch
                 {
@@ -417,7 +417,7 @@ namespace ReportConvertPluginPro.Services
                 try
                 {
                     var bounds = ContainmentChecker.GetApproxBounds(elem);
-                    elemMinX = bounds.Item1; elemMinY = bounds.Item2; elemMaxX = bounds.Item3; elemMaxY = bounds.Item4; elemMinZ = bounds.Item5; elemMaxZ = bounds.Item6;
+                    elemMinX = bounds.minX; elemMinY = bounds.minY; elemMaxX = bounds.maxX; elemMaxY = bounds.maxY; elemMinZ = bounds.minZ; elemMaxZ = bounds.maxZ;
                 }
                 catch
                 {
