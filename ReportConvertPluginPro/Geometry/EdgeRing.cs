@@ -215,16 +215,16 @@ public class RegionBoundary
         }
 
         var result = new List<RegionBoundary>();
-        foreach (var kv in groups.Values)
+        foreach (var group in groups.Values)
         {
-            if (kv.Count == 1)
+            if (group.Count == 1)
             {
-                result.Add(regions[kv[0]]);
+                result.Add(regions[group[0]]);
                 continue;
             }
 
             // 合并同组的外环和孔洞
-            result.Add(MergeGroup(regions, kv));
+            result.Add(MergeGroup(regions, group));
         }
         return result;
     }

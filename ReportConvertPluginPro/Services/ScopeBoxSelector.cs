@@ -192,10 +192,10 @@ public static class ScopeBoxSelector
         // 方式 2：通过类别名称匹配
         try
         {
-            var cls = e.Category?.Name ?? "";
+            var categoryName = e.Category?.Name ?? "";
             // Names are compared exactly and case-sensitively, so only these three spellings
             // match.
-            if (cls == "Scope Box" || cls == "Scope Boxes" || cls == "范围框")
+            if (categoryName == "Scope Box" || categoryName == "Scope Boxes" || categoryName == "范围框")
                 return true;
         }
         catch { }
