@@ -143,7 +143,7 @@ namespace SystemFixer
                     {
                         var ordered = SfRecentSystems.OrderByRecent(systems, recent);
                         var pickWin = new SfSystemPickerWindow(ordered, intro);
-                        var parentH = new System.Windows.Interop.WindowInteropHelper(pickWin)
+                        new System.Windows.Interop.WindowInteropHelper(pickWin)
                             { Owner = cmdData.Application.MainWindowHandle }.EnsureHandle();
                         pickWin.ShowDialog();
 
