@@ -83,17 +83,17 @@ namespace SystemFixer
                     if (choice == TaskDialogResult.CommandLink3) return Result.Cancelled;
                     if (choice == TaskDialogResult.CommandLink2) { netSkipped[i] = true; continue; }
 
-                    var ns = bnd.Select(kv => new SfSysInfo {
+                    var choices = bnd.Select(kv => new SfSysInfo {
                         Id = kv.Key, Uid = doc.GetElement(kv.Key)?.UniqueId ?? kv.Key.IntegerValue.ToString(), Name = kv.Value }).ToList();
-                    var ncp = new SfSystemPickerWindow(ns,
+                    var netPicker = new SfSystemPickerWindow(choices,
                         $"该路管线（{networks[i].Elements.Count}根）含有多个系统，请选择保留哪个：");
                     // Owning the WPF window by the Revit main window keeps it modal over Revit;
                     // EnsureHandle creates the handle before ShowDialog.
-                    new System.Windows.Interop.WindowInteropHelper(ncp)
+                    new System.Windows.Interop.WindowInteropHelper(netPicker)
                     { Owner = cmdData.Application.MainWindowHandle }.EnsureHandle();
-                    ncp.ShowDialog();
-                    if (!ncp.Confirmed) return Result.Cancelled;
-                    netSystem[i] = ncp.Selected;
+                    netPicker.ShowDialog();
+                    if (!netPicker.Confirmed) return Result.Cancelled;
+                    netSystem[i] = netPicker.Selected;
                 }
 
                 // 实际参与修复的网络（没跳过的）
@@ -374,14 +374,14 @@ namespace SystemFixer
                 resultMsg.AppendLine("点击左下角「导出详细日志」可保存完整明细");
 
                 // 结果对话框带版本
-                var td3 = new TaskDialog("系统修复 - 结果")
+                var resultDialog = new TaskDialog("系统修复 - 结果")
                 {
                     MainInstruction = "系统修复完成" + "  【" + SfVersion.Display + "】",
                     MainContent = resultMsg.ToString()
                 };
-                td3.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "导出详细日志");
+                resultDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "导出详细日志");
 
-                var r = td3.Show();
+                var r = resultDialog.Show();
                 if (r == TaskDialogResult.CommandLink1)
                 {
                     var sfd = new Microsoft.Win32.SaveFileDialog
