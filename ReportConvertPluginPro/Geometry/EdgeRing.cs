@@ -35,7 +35,7 @@ public class RegionBoundary
     /// 从一个 FilledRegion 提取所有围合区域（含子孔）
     /// </summary>
     public static List<RegionBoundary> ExtractRegions(
-        Autodesk.Revit.DB.FilledRegion fr)
+        FilledRegion fr)
     {
         IList<CurveLoop> loops = fr.GetBoundaries();
         // No boundary loops means no regions, not an error.

@@ -494,7 +494,7 @@ init();
                 // Runs of anything other than ASCII letters, digits and CJK ideographs become one
                 // underscore. This keeps the key readable inside the script's single-quoted
                 // string.
-                string fileKey = System.Text.RegularExpressions.Regex.Replace(outputBaseName + "_" + srcTs, @"[^a-zA-Z0-9一-鿿]+", "_");
+                string fileKey = Regex.Replace(outputBaseName + "_" + srcTs, @"[^a-zA-Z0-9一-鿿]+", "_");
                 // Keys are capped at 50 characters. A long name can push the timestamp out, and
                 // two sources then share the same stored state.
                 if (fileKey.Length > 50) fileKey = fileKey.Substring(0, 50);

@@ -183,7 +183,7 @@ public static class ScopeBoxSelector
         try
         {
             // An element without a category falls through to the name check below.
-            var bic = (Autodesk.Revit.DB.BuiltInCategory)(e.Category?.Id.IntegerValue ?? 0);
+            var bic = (BuiltInCategory)(e.Category?.Id.IntegerValue ?? 0);
             if (bic == BuiltInCategory.OST_VolumeOfInterest)
                 return true;
         }

@@ -236,14 +236,14 @@ namespace ReportConvertPluginPro.Views
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 // 用户取消了选择：恢复窗口显示
-                Dispatcher.BeginInvoke(new System.Action(() => { Show(); }));
+                Dispatcher.BeginInvoke(new Action(() => { Show(); }));
                 return;
             }
             finally
             {
                 // 确保窗口恢复显示（无论是用户选完、取消还是报错）
                 if (!IsVisible)
-                    Dispatcher.BeginInvoke(new System.Action(() => { Show(); }));
+                    Dispatcher.BeginInvoke(new Action(() => { Show(); }));
             }
 
             // GUARD: 未选择任何区域
@@ -370,16 +370,16 @@ namespace ReportConvertPluginPro.Views
                 {
                     case WorkAreaSourceType.ViewRange:
                         if (!_workArea.ViewId.HasValue) return null;
-                        Autodesk.Revit.DB.View view;
-                        try { view = _doc.GetElement(new Autodesk.Revit.DB.ElementId(_workArea.ViewId.Value)) as Autodesk.Revit.DB.View; }
+                        View view;
+                        try { view = _doc.GetElement(new ElementId(_workArea.ViewId.Value)) as View; }
                         catch { view = null; }
                         if (view == null) return null;
                         return WorkAreaEvaluator.FromViewRange(_doc, view);
 
                     case WorkAreaSourceType.ScopeBox:
                         if (!_workArea.ScopeBoxId.HasValue) return null;
-                        Autodesk.Revit.DB.Element sb;
-                        try { sb = _doc.GetElement(new Autodesk.Revit.DB.ElementId(_workArea.ScopeBoxId.Value)); }
+                        Element sb;
+                        try { sb = _doc.GetElement(new ElementId(_workArea.ScopeBoxId.Value)); }
                         catch { sb = null; }
                         if (sb == null) return null;
                         return WorkAreaEvaluator.FromScopeBox(_doc, sb);
@@ -393,7 +393,7 @@ namespace ReportConvertPluginPro.Views
                             foreach (int id in _workArea.FilledRegionIds)
                             {
                                 FilledRegion fr;
-                                try { fr = _doc.GetElement(new Autodesk.Revit.DB.ElementId(id)) as FilledRegion; }
+                                try { fr = _doc.GetElement(new ElementId(id)) as FilledRegion; }
                                 catch { fr = null; }
                                 if (fr != null) regions.Add(fr);
                             }
@@ -481,7 +481,7 @@ namespace ReportConvertPluginPro.Views
                     bool isBHost = WorkAreaEvaluator.IsColumnHost(original, isColumnA: false);
 
                     Document linkDocA = null, linkDocB = null;
-                    Autodesk.Revit.DB.Transform linkTransA = null, linkTransB = null;
+                    Transform linkTransA = null, linkTransB = null;
                     // The link document and transform are resolved once per file, from the first
                     // record that names a model. They are then applied to every ID on that side,
                     // so each file is treated as referencing one model per side.
@@ -493,8 +493,8 @@ namespace ReportConvertPluginPro.Views
                         WorkAreaEvaluator.TryGetLinkDoc(_doc, firstModelB, out linkDocB, out linkTransB);
 
                     // 2. 收集碰撞记录里的所有唯一元素 ID
-                    var idsA = new System.Collections.Generic.HashSet<int>();
-                    var idsB = new System.Collections.Generic.HashSet<int>();
+                    var idsA = new HashSet<int>();
+                    var idsB = new HashSet<int>();
                     foreach (var rec in original)
                     {
                         if (rec != null && rec.ElementIdA.HasValue && rec.ElementIdA.Value > 0)
@@ -504,8 +504,8 @@ namespace ReportConvertPluginPro.Views
                     }
 
                     // 3. 批量评估（A、B 两端分别评估）
-                    System.Collections.Generic.HashSet<int> notFoundA, notFoundB;
-                    System.Collections.Generic.HashSet<int> columnGoodIdsA, columnGoodIdsB;
+                    HashSet<int> notFoundA, notFoundB;
+                    HashSet<int> columnGoodIdsA, columnGoodIdsB;
                     try
                     {
                         // A column-host side is always evaluated with a null link document and
@@ -520,11 +520,11 @@ namespace ReportConvertPluginPro.Views
                     }
 
                     // 合并：collect all ids from both sides
-                    var allIds = new System.Collections.Generic.HashSet<int>(idsA);
+                    var allIds = new HashSet<int>(idsA);
                     allIds.UnionWith(idsB);
 
                     // 排除区域评估（full containment）
-                    System.Collections.Generic.HashSet<int> inExclusion;
+                    HashSet<int> inExclusion;
                     int notFound;
                     try
                     {
@@ -540,8 +540,8 @@ namespace ReportConvertPluginPro.Views
 
                     // 4. 执行过滤
                     // 4-1: 任一端通过工作区域判定则保留；否则两端均未找到的记为异常
-                    var afterWa = new System.Collections.Generic.List<CollisionRecord>();
-                    var abnormalRecords = new System.Collections.Generic.List<CollisionRecord>();
+                    var afterWa = new List<CollisionRecord>();
+                    var abnormalRecords = new List<CollisionRecord>();
                     foreach (var rec in original)
                     {
                         bool aHit = rec != null && rec.ElementIdA.HasValue && columnGoodIdsA.Contains(rec.ElementIdA.Value);
@@ -559,7 +559,7 @@ namespace ReportConvertPluginPro.Views
                             abnormalRecords.Add(rec);  // 未通过判定且两端均未找到 → 异常（不进主列表）
                     }
                     int afterWaCount = afterWa.Count;
-                    var finalRecords = new System.Collections.Generic.List<CollisionRecord>();
+                    var finalRecords = new List<CollisionRecord>();
                     foreach (var rec in afterWa)
                     {
                         // Exclusion does not distinguish sides: one set, built from the union of A
