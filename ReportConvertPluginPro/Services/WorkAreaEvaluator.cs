@@ -510,7 +510,7 @@ namespace ReportConvertPluginPro.Services
                 var curveLoc = loc as LocationCurve;
                 // Only the two end points are used, so an arc is sampled along its chord, not its
                 // curve.
-                if (curveLoc != null && curveLoc?.Curve != null)
+                if (curveLoc != null && curveLoc.Curve != null)
                 {
                     var p0 = curveLoc.Curve.GetEndPoint(0);
                     var p1 = curveLoc.Curve.GetEndPoint(1);
@@ -542,7 +542,7 @@ namespace ReportConvertPluginPro.Services
                 {
                     // 点构件：检查位置点
                     var locPt = loc as LocationPoint;
-                    if (locPt != null && locPt?.Point != null)
+                    if (locPt != null && locPt.Point != null)
                     {
                         var pt = locPt.Point;
                         if (linkTransform != null && !linkTransform.IsIdentity)
