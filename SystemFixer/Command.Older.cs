@@ -453,7 +453,7 @@ namespace SystemFixer
             {
                 foreach (Element t in
                     new FilteredElementCollector(doc).OfCategoryId(cid)
-                        .WhereElementIsElementType().Cast<Element>())
+                        .WhereElementIsElementType())
                 {
                     if (!seenUid.Add(t.UniqueId)) continue;
                     list.Add(new SfSysInfo { Id = t.Id, Uid = t.UniqueId, Name = t.Name });
