@@ -10,12 +10,12 @@ using System.Windows.Controls;
 
 namespace ReportConvertPluginPro.Views
 {
+    /// <summary>
+    /// This dialog edits one candidate work area at a time. It saves candidates into the
+    /// model's named list, loads them from it, and deletes them.
+    /// </summary>
     public partial class WorkAreaSettingsWindow : Window
     {
-        /// <summary>
-        /// This dialog edits one candidate work area at a time. It saves candidates into the
-        /// model's named list, loads them from it, and deletes them.
-        /// </summary>
         private readonly UIDocument _uidoc;
         private readonly Document _doc;
         private readonly SettingsStore _store;
