@@ -62,7 +62,7 @@ namespace SystemFixer
                     ordered, "框选 " + badElements.Count + " 个管段 — 选择目标系统类型");
                 // Owning the picker by the Revit main window keeps it above Revit while ShowDialog
                 // blocks.
-                var hwnd     = new WindowInteropHelper(picker)
+                new WindowInteropHelper(picker)
                 {
                     Owner = cmdData.Application.MainWindowHandle
                 }.EnsureHandle();
@@ -492,12 +492,12 @@ namespace SystemFixer
                 return fi.MEPModel.ConnectorManager.Connectors.Cast<Connector>().ToList();
 
             // Pipe
-            if (e is Pipe p && ((MEPCurve)p).ConnectorManager != null)
-                return ((MEPCurve)p).ConnectorManager.Connectors.Cast<Connector>().ToList();
+            if (e is Pipe p && p.ConnectorManager != null)
+                return p.ConnectorManager.Connectors.Cast<Connector>().ToList();
 
             // Duct
-            if (e is Duct d && ((MEPCurve)d).ConnectorManager != null)
-                return ((MEPCurve)d).ConnectorManager.Connectors.Cast<Connector>().ToList();
+            if (e is Duct d && d.ConnectorManager != null)
+                return d.ConnectorManager.Connectors.Cast<Connector>().ToList();
 
             // 反射 fallback
             object cm = e.GetType().GetProperty("ConnectorManager")?.GetValue(e);
