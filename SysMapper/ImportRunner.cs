@@ -135,7 +135,6 @@ namespace SysMapper
                                 new ElementClassFilter(typeof(Duct)),
                                 new ElementClassFilter(typeof(Pipe))))
                             .WhereElementIsNotElementType()
-                            .Cast<Element>()
                             .Where(e => SmMEPHelper.GetMEPSystem(e) == null)
                             .ToList();
 
@@ -468,7 +467,6 @@ namespace SysMapper
                         new ElementClassFilter(typeof(Duct)),
                         new ElementClassFilter(typeof(Pipe))))
                     .WhereElementIsNotElementType()
-                    .Cast<Element>()
                     .Where(e => SmMEPHelper.GetMEPSystem(e) == null)
                     .ToList();
                 int finalCount = finalGray.Count;

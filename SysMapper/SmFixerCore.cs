@@ -62,7 +62,7 @@ namespace SysMapper
                     shortElem = Duct.Create(doc, typeId, levelId, badFree, shortEnd);
                 shortId = shortElem.Id;
                 // The stub's system name before the switch is kept only for the result message.
-                shortBefore = ((Element)SmMEPHelper.GetMEPSystem(shortElem))?.Name ?? "(null)";
+                shortBefore = SmMEPHelper.GetMEPSystem(shortElem)?.Name ?? "(null)";
                 tx1.Commit();
             }
             catch (Exception ex)
@@ -81,7 +81,7 @@ namespace SysMapper
                 Element shortRe = doc.GetElement(shortId);
                 if (shortRe == null) return "失败 — 短管已消失";
 
-                var badBefore = ((Element)SmMEPHelper.GetMEPSystem(bad))?.Name ?? "(null)";
+                var badBefore = SmMEPHelper.GetMEPSystem(bad)?.Name ?? "(null)";
                 var p = SmMEPHelper.FindSysTypeParam(shortRe);
                 // A failed Set is swallowed. The outcome is judged afterwards by comparing system
                 // names.
@@ -90,8 +90,8 @@ namespace SysMapper
                 // Regenerate so the system names read below reflect the parameter change.
                 doc.Regenerate();
 
-                var shortAfter = ((Element)SmMEPHelper.GetMEPSystem(shortRe))?.Name ?? "(null)";
-                var badAfter = ((Element)SmMEPHelper.GetMEPSystem(bad))?.Name ?? "(null)";
+                var shortAfter = SmMEPHelper.GetMEPSystem(shortRe)?.Name ?? "(null)";
+                var badAfter = SmMEPHelper.GetMEPSystem(bad)?.Name ?? "(null)";
 
                 // The stub is deleted in the same transaction, so only the system change on the
                 // original segment remains.
