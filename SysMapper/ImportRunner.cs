@@ -546,12 +546,12 @@ namespace SysMapper
                     MainInstruction = "风管 / 管道系统修复完成  【" + SmVersion.Display + "】",
                     MainContent = details.ToString()
                 };
-                td2.AddCommandLink((TaskDialogCommandLinkId)1001, "导出详细日志");
+                td2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "导出详细日志");
 
                 var dlgResult = td2.Show();
-                // 1001 is the id of the only command link added above. Closing the dialog returns
+                // CommandLink1 is the only command link added above. Closing the dialog returns
                 // a different result, and no log is written.
-                if ((int)dlgResult == 1001)   // 用户点了「导出详细日志」
+                if (dlgResult == TaskDialogResult.CommandLink1)   // 用户点了「导出详细日志」
                 {
                     var sfd = new SaveFileDialog
                     {
