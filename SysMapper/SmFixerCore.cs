@@ -143,7 +143,7 @@ namespace SysMapper
             XYZ p80 = curve.Project(at80).XYZPoint;
 
             Transaction tx = null;
-            ElementId bId;
+            ElementId cId;
             try
             {
                 tx = new Transaction(doc, "SysMapper-打断");
@@ -163,7 +163,7 @@ namespace SysMapper
                 // This removes the piece still holding firstCutId after the second break. The
                 // original id (A) and secondCutId (C) are the pieces fixed next.
                 doc.Delete(firstCutId);
-                bId = secondCutId;
+                cId = secondCutId;
                 tx.Commit();
             }
             catch (Exception ex)
@@ -182,12 +182,12 @@ namespace SysMapper
             // above.
             string resultA = FixEndpoint(doc, aElem, aFree, targetSys);
 
-            var bElem = doc.GetElement(bId);
-            if (bElem == null) return $"A已修复({resultA}), 找不到C段";
-            var bCs = SmMEPHelper.GetConnectors(bElem);
-            Connector bFree = bCs.FirstOrDefault(c => !c.IsConnected);
-            if (bFree == null) return $"A已修复({resultA}), C段无空闲接头";
-            string resultB = FixEndpoint(doc, bElem, bFree, targetSys);
+            var cElem = doc.GetElement(cId);
+            if (cElem == null) return $"A已修复({resultA}), 找不到C段";
+            var cCs = SmMEPHelper.GetConnectors(cElem);
+            Connector cFree = cCs.FirstOrDefault(c => !c.IsConnected);
+            if (cFree == null) return $"A已修复({resultA}), C段无空闲接头";
+            string resultC = FixEndpoint(doc, cElem, cFree, targetSys);
 
             string restoreNote;
             Transaction txR = null;
@@ -196,19 +196,19 @@ namespace SysMapper
                 txR = new Transaction(doc, "SysMapper-还原");
                 txR.Start();
                 Element aRe = doc.GetElement(pipeId);
-                Element bRe = doc.GetElement(bId);
-                if (aRe == null || bRe == null)
+                Element cRe = doc.GetElement(cId);
+                if (aRe == null || cRe == null)
                     throw new Exception("还原前找不到A或C段");
                 string refs = Pt(origStart) + Pt(origEnd);
                 Curve curA = (aRe.Location as LocationCurve).Curve;
                 string preA = Pt(curA.GetEndPoint(0)) + Pt(curA.GetEndPoint(1));
                 // The joint C holds at the original end is handed back to A after the stretch.
-                Connector joinedAtEnd = SmMEPHelper.GetConnectors(bRe)
+                Connector joinedAtEnd = SmMEPHelper.GetConnectors(cRe)
                     .Where(c => c.Origin.IsAlmostEqualTo(origStart) || c.Origin.IsAlmostEqualTo(origEnd))
                     .SelectMany(c => c.AllRefs.Cast<Connector>())
-                    .FirstOrDefault(r => r.Owner.Id != bId && r.ConnectorType != ConnectorType.Logical);
+                    .FirstOrDefault(r => r.Owner.Id != cId && r.ConnectorType != ConnectorType.Logical);
                 // C must go before A is stretched back over the space it occupied.
-                doc.Delete(bId);
+                doc.Delete(cId);
                 // A line is rebuilt from the recorded endpoints. Other curve types get the
                 // original curve object back.
                 Curve newCurve = curve is Line
@@ -232,7 +232,7 @@ namespace SysMapper
             }
             finally { try { txR?.Dispose(); } catch { } }
 
-            return $"打断->两段修复+{restoreNote} (A={pipeId.IntegerValue}:{resultA}, C已删:{resultB})";
+            return $"打断->两段修复+{restoreNote} (A={pipeId.IntegerValue}:{resultA}, C已删:{resultC})";
         }
 
         /// <summary>
