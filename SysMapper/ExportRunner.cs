@@ -49,7 +49,7 @@ namespace SysMapper
                 if (!ScalePreflight.CheckOrAsk(estimate, uiApp))
                     return Result.Cancelled;
 
-                List<Element> elements2 = new FilteredElementCollector(doc)
+                List<Element> ductsAndPipes = new FilteredElementCollector(doc)
                     .WherePasses(new LogicalOrFilter(
                         new ElementClassFilter(typeof(Duct)),
                         new ElementClassFilter(typeof(Pipe))))
@@ -67,7 +67,7 @@ namespace SysMapper
 
                 uiApp.StatusText = "[2/4] 正在读取连接件与系统类型...";
 
-                foreach (Element elem in elements2)
+                foreach (Element elem in ductsAndPipes)
                 {
                     MEPSystem mepSys = SmMEPHelper.GetMEPSystem(elem);
                     if (mepSys == null) { noSystem++; continue; }
@@ -145,7 +145,7 @@ namespace SysMapper
                     ToleranceMm = 5.0,
                     Connectors = connRecords,
                     Segments = segRecords,
-                    SrcTotalCount = elements2.Count,
+                    SrcTotalCount = ductsAndPipes.Count,
                     SrcNoSystemCount = noSystem,
                     SrcNoConnCount = noConn,
                     SrcNoSysTypeCount = noSysType
@@ -181,11 +181,11 @@ namespace SysMapper
                 uiApp.StatusText = "操作完成";
 
                 // ── 报告 ─────────────────────────────────────────
-                int exportedCount = elements2.Count - noSystem - noConn - noSysType;
+                int exportedCount = ductsAndPipes.Count - noSystem - noConn - noSysType;
                 var sb = new StringBuilder();
                 sb.AppendLine("风管 / 管道系统数据导出完成  【" + SmVersion.Display + "】");
                 sb.AppendLine();
-                sb.AppendLine($"扫描风管与管道：{elements2.Count} 根");
+                sb.AppendLine($"扫描风管与管道：{ductsAndPipes.Count} 根");
                 sb.AppendLine($"已导出（含系统）：{exportedCount} 根");
                 sb.AppendLine($"  ├ 接头坐标：{connRecords.Count} 条");
                 sb.AppendLine($"  └ 管段骨架：{segRecords.Count} 条");

@@ -413,28 +413,28 @@ namespace SysMapper
                             continue;
                         }
                         var chosen = shownSys[chosenIdx];
-                        var sysType2 = SmMEPHelper.FindSystemType(doc, chosen.SystemUid, chosen.SystemName);
-                        if (sysType2 == null)
+                        var sysType = SmMEPHelper.FindSystemType(doc, chosen.SystemUid, chosen.SystemName);
+                        if (sysType == null)
                         {
                             deferredSkipped++; deferredSkippedElems += net.Elements.Count;
                             sb.AppendLine($"  [争议网络] 系统类型「{chosen.SystemName}」缺失或名称歧义，未修复");
                             continue;
                         }
-                        var sysInfo2 = new SmSysInfo { Id = sysType2.Id, Uid = sysType2.UniqueId, Name = sysType2.Name };
+                        var sysInfo = new SmSysInfo { Id = sysType.Id, Uid = sysType.UniqueId, Name = sysType.Name };
 
                         // 代表元素：优先选有未连通接头的元素
-                        Element rep2 = null;
+                        Element rep = null;
                         foreach (var e in net.Elements)
                         {
                             var c = SmMEPHelper.GetConnectors(e);
-                            if (c.Count > 0 && c.Any(x => !x.IsConnected)) { rep2 = e; break; }
+                            if (c.Count > 0 && c.Any(x => !x.IsConnected)) { rep = e; break; }
                         }
-                        if (rep2 == null) rep2 = net.Elements.First();
+                        if (rep == null) rep = net.Elements.First();
 
-                        string result = SmFixerCore.FixOneElement(doc, rep2, sysInfo2);
-                        bool applied = SmMEPHelper.GetMEPSystem(rep2) != null;
+                        string result = SmFixerCore.FixOneElement(doc, rep, sysInfo);
+                        bool applied = SmMEPHelper.GetMEPSystem(rep) != null;
                         if (applied) deferredFixed++;
-                        sb.AppendLine($"  [争议网络] ({net.Elements.Count}根) 代表ID={rep2.Id.IntegerValue}: {result} -> {chosen.SystemName}（原含 {conflictNames}）"
+                        sb.AppendLine($"  [争议网络] ({net.Elements.Count}根) 代表ID={rep.Id.IntegerValue}: {result} -> {chosen.SystemName}（原含 {conflictNames}）"
                                     + (applied ? "" : " [验证:系统未生效]"));
                     }
 
@@ -541,14 +541,14 @@ namespace SysMapper
                 details.AppendLine();
                 details.AppendLine("点击左下角「导出详细日志」可保存完整明细");
 
-                var td2 = new TaskDialog("系统映射 - 结果")
+                var resultDialog = new TaskDialog("系统映射 - 结果")
                 {
                     MainInstruction = "风管 / 管道系统修复完成  【" + SmVersion.Display + "】",
                     MainContent = details.ToString()
                 };
-                td2.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "导出详细日志");
+                resultDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "导出详细日志");
 
-                var dlgResult = td2.Show();
+                var dlgResult = resultDialog.Show();
                 // CommandLink1 is the only command link added above. Closing the dialog returns
                 // a different result, and no log is written.
                 if (dlgResult == TaskDialogResult.CommandLink1)   // 用户点了「导出详细日志」
