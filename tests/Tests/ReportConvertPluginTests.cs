@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Text;
 using Xunit;
 
-/// <summary>007's conversion of a clash report, through its private ConvertOne.</summary>
+/// <summary>ReportConvertPlugin's conversion of a clash report, through its private ConvertOne.</summary>
 public class ReportConvertPluginTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rc-" + Guid.NewGuid().ToString("N"))).FullName;
