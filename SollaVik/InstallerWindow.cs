@@ -178,17 +178,17 @@ namespace SollaVik
 
             // This stays disabled unless uninstall is checked. Unchecking uninstall also clears
             // it, so _delUserData only stays true together with _uninstall.
-            var dcb = new CheckBox { Content="同时删除用户数据（插件注册与本地缓存）", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(20,4,0,0), IsEnabled=false };
-            dcb.Checked += (_,__) => _delUserData=true;
-            dcb.Unchecked += (_,__) => _delUserData=false;
+            var deleteDataCb = new CheckBox { Content="同时删除用户数据（插件注册与本地缓存）", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(20,4,0,0), IsEnabled=false };
+            deleteDataCb.Checked += (_,__) => _delUserData=true;
+            deleteDataCb.Unchecked += (_,__) => _delUserData=false;
 
             var uninstallCb = new CheckBox { Content="卸载", FontSize=11, Foreground=new SolidColorBrush(Color.FromRgb(136,68,68)), Margin=new Thickness(8,12,0,0) };
-            uninstallCb.Checked += (_,__) => { _uninstall=true; _act.Content="卸载"; _act.Background=new SolidColorBrush(Color.FromRgb(192,64,64)); dcb.IsEnabled=true; };
-            uninstallCb.Unchecked += (_,__) => { _uninstall=false; _act.Content="安装"; _act.Background=new SolidColorBrush(Color.FromRgb(91,110,239)); dcb.IsEnabled=false; dcb.IsChecked=false; };
+            uninstallCb.Checked += (_,__) => { _uninstall=true; _act.Content="卸载"; _act.Background=new SolidColorBrush(Color.FromRgb(192,64,64)); deleteDataCb.IsEnabled=true; };
+            uninstallCb.Unchecked += (_,__) => { _uninstall=false; _act.Content="安装"; _act.Background=new SolidColorBrush(Color.FromRgb(91,110,239)); deleteDataCb.IsEnabled=false; deleteDataCb.IsChecked=false; };
             // The boxes are new on every visit: they take the choice made on an earlier visit.
-            uninstallCb.IsChecked = _uninstall; dcb.IsChecked = _delUserData;
+            uninstallCb.IsChecked = _uninstall; deleteDataCb.IsChecked = _delUserData;
             _main.Children.Add(uninstallCb);
-            _main.Children.Add(dcb);
+            _main.Children.Add(deleteDataCb);
 
             var btnAll = new Button { Content="全部卸载", FontSize=11, Height=28, Width=90, Foreground=new SolidColorBrush(Color.FromRgb(192,64,64)), Margin=new Thickness(0,12,0,0), HorizontalAlignment=HorizontalAlignment.Left };
             btnAll.Click += (_,__) => {
