@@ -199,12 +199,12 @@ namespace MEPRegionMarker
             }
 
             var result = new List<RegionBoundary>();
-            foreach (var members in groups.Values)
+            foreach (var group in groups.Values)
             {
-                if (members.Count == 1)
-                    result.Add(regions[members[0]]);
+                if (group.Count == 1)
+                    result.Add(regions[group[0]]);
                 else
-                    result.Add(MergeGroup(regions, members));
+                    result.Add(MergeGroup(regions, group));
             }
             return result;
         }
